@@ -36,28 +36,27 @@ public class AcroFormWorker
 
 			// Loops over widget positions, so a field shown in several places yields several
 			// entries.
-			for (int page = 0; page < positions.Count; page++)
+			for (int page = 0; page < positions.Length / 5; page++)
 			{
-				var pos = positions[page];
 				var item = form.GetFieldItem(name);
 
 				// The loop index is the widget index, not a page number; the page comes from
-				// pos.page.
+				// positions[page * 5].
 				var field = item.GetMerged(page);
 				var value = item.GetValue(page);
 
 				// Field flags (Ff): value > mergedDict
-				int ff = value.GetAsNumber(PdfName.FF)?.IntValue
-					?? field.GetAsNumber(PdfName.FF)?.IntValue
+				int ff = value.GetAsNumber(PdfName.Ff)?.IntValue
+					?? field.GetAsNumber(PdfName.Ff)?.IntValue
 					?? 0;
 
 				// Default value (DV): value > mergedDict
-				string defaultValue = value.GetAsString(PdfName.DV)?.ToString()
-					?? field.GetAsString(PdfName.DV)?.ToString();
+				string defaultValue = value.GetAsString(PdfName.Dv)?.ToString()
+					?? field.GetAsString(PdfName.Dv)?.ToString();
 
 				// Appearance (DA): value > mergedDict
-				string appearance = value.GetAsString(PdfName.DA)?.ToString()
-					?? field.GetAsString(PdfName.DA)?.ToString();
+				string appearance = value.GetAsString(PdfName.Da)?.ToString()
+					?? field.GetAsString(PdfName.Da)?.ToString();
 
 				// Field flags from widget dictionary
 				PdfDictionary widget = item.GetWidget(page);
@@ -69,11 +68,11 @@ public class AcroFormWorker
 				// the widget's tooltip and finally the field name.
 				if (type == PdfFormField.FF_PUSHBUTTON || type == AcroFields.FIELD_TYPE_PUSHBUTTON)
 				{
-					fieldvalue = field.GetAsString(PdfName.TU)?.ToUnicodeString();
+					fieldvalue = field.GetAsString(PdfName.Tu)?.ToUnicodeString();
 
 					if (string.IsNullOrEmpty(fieldvalue))
 					{
-						PdfDictionary mk = field.GetAsDict(PdfName.MK);
+						PdfDictionary mk = field.GetAsDict(PdfName.Mk);
 						if (mk != null)
 						{
 							PdfString caption = mk.GetAsString(PdfName.CA);
@@ -86,18 +85,18 @@ public class AcroFormWorker
 
 					if (string.IsNullOrEmpty(fieldvalue))
 					{
-						fieldvalue = value.GetAsString(PdfName.TU)?.ToUnicodeString();
+						fieldvalue = value.GetAsString(PdfName.Tu)?.ToUnicodeString();
 					}
 
 					if (string.IsNullOrEmpty(fieldvalue))
 					{
-						fieldvalue = widget.GetAsString(PdfName.TU)?.ToUnicodeString();
+						fieldvalue = widget.GetAsString(PdfName.Tu)?.ToUnicodeString();
 					}
 
 					if (string.IsNullOrEmpty(fieldvalue))
 					{
 						// Repeats the merged-dictionary lookup of the first attempt.
-						fieldvalue = item.GetMerged(page).GetAsString(PdfName.TU)?.ToUnicodeString();
+						fieldvalue = item.GetMerged(page).GetAsString(PdfName.Tu)?.ToUnicodeString();
 					}
 
 					if (string.IsNullOrEmpty(fieldvalue))
@@ -114,11 +113,11 @@ public class AcroFormWorker
 				// without a normal appearance.
 				if (type == AcroFields.FIELD_TYPE_RADIOBUTTON || type == AcroFields.FIELD_TYPE_CHECKBOX)
 				{
-					buttonExportedValue = widget.GetAsName(PdfName.AS)?.ToString(); // current state
+					buttonExportedValue = widget.GetAsName(PdfName.As)?.ToString(); // current state
 
 					string state = null;
 					// Try to get "on" state from appearance dictionary
-					var apDict = widget.GetAsDict(PdfName.AP);
+					var apDict = widget.GetAsDict(PdfName.Ap);
 					var normal = apDict?.GetAsDict(PdfName.N);
 					if (normal != null)
 					{
@@ -159,12 +158,12 @@ public class AcroFormWorker
 					}
 				}
 
-				var rect = pos.position;
+				var rect = new Rectangle(positions[page * 5 + 1], positions[page * 5 + 2], positions[page * 5 + 3], positions[page * 5 + 4]);
 				formResult.Add(new
 				{
 					Name = name,
 					Type = type,
-					Page = pos.page,
+					Page = (int)positions[page * 5],
 					Rect = new
 					{
 						X1 = rect.Left,

@@ -22,10 +22,10 @@ public class AnnotationInfo
 		var info = new AnnotationInfo();
 		info.Page = page;
 
-		var subtype = annot.GetAsName(PdfName.SUBTYPE);
+		var subtype = annot.GetAsName(PdfName.Subtype);
 		info.RawSubtype = subtype?.ToString();
 
-		var rectArray = annot.GetAsArray(PdfName.RECT);
+		var rectArray = annot.GetAsArray(PdfName.Rect);
 		// A Rect with fewer than four numbers throws when read.
 		if (rectArray != null)
 		{
@@ -39,19 +39,19 @@ public class AnnotationInfo
 		}
 
 		// Link & GoTo
-		if (PdfName.LINK.Equals(subtype))
+		if (PdfName.Link.Equals(subtype))
 		{
 			info.AnnotationType = "Link";
 			var action = annot.GetAsDict(PdfName.A);
 			if (action != null)
 			{
 				var actionType = action.GetAsName(PdfName.S);
-				if (PdfName.URI.Equals(actionType))
+				if (PdfName.Uri.Equals(actionType))
 				{
 					info.LinkType = "URI";
-					info.Target = action.GetAsString(PdfName.URI)?.ToString();
+					info.Target = action.GetAsString(PdfName.Uri)?.ToString();
 				}
-				else if (PdfName.GOTO.Equals(actionType))
+				else if (PdfName.Goto.Equals(actionType))
 				{
 					info.LinkType = "Page";
 					PdfObject d = action.Get(PdfName.D);
@@ -63,21 +63,21 @@ public class AnnotationInfo
 						info.Target = target.ToString();
 					}
 				}
-				else if (PdfName.LAUNCH.Equals(actionType))
+				else if (PdfName.Launch.Equals(actionType))
 				{
 					info.LinkType = "File";
 					info.Target = action.GetAsString(PdfName.F)?.ToString();
 				}
-				else if (PdfName.JAVASCRIPT.Equals(actionType))
+				else if (PdfName.Javascript.Equals(actionType))
 				{
 					info.LinkType = "JS";
-					info.Target = action.GetAsString(PdfName.JS)?.ToString();
+					info.Target = action.GetAsString(PdfName.Js)?.ToString();
 				}
 			}
 			// Falls back to the /Dest entry when the action gave no target.
 			if (info.Target == null)
 			{
-				PdfObject destObj = annot.Get(PdfName.DEST);
+				PdfObject destObj = annot.Get(PdfName.Dest);
 				if (destObj is PdfArray arr && arr.GetAsIndirectObject(0) is PdfIndirectReference pageRef)
 				{
 					int target = GetPageNumberFromRef(pageRef, reader);
@@ -87,20 +87,20 @@ public class AnnotationInfo
 				}
 			}
 		}
-		else if (PdfName.TEXT.Equals(subtype))
+		else if (PdfName.Text.Equals(subtype))
 		{
 			info.AnnotationType = "Text";
-			info.Contents = annot.GetAsString(PdfName.CONTENTS)?.ToString();
+			info.Contents = annot.GetAsString(PdfName.Contents)?.ToString();
 		}
-		else if (PdfName.STAMP.Equals(subtype))
+		else if (PdfName.Stamp.Equals(subtype))
 		{
 			info.AnnotationType = "Stamp";
-			info.Contents = annot.GetAsString(PdfName.CONTENTS)?.ToString();
+			info.Contents = annot.GetAsString(PdfName.Contents)?.ToString();
 		}
-		else if (PdfName.HIGHLIGHT.Equals(subtype))
+		else if (PdfName.Highlight.Equals(subtype))
 		{
 			info.AnnotationType = "Highlight";
-			info.Contents = annot.GetAsString(PdfName.CONTENTS)?.ToString();
+			info.Contents = annot.GetAsString(PdfName.Contents)?.ToString();
 		}
 		else
 		{
