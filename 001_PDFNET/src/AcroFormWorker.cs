@@ -11,7 +11,7 @@ public class AcroFormWorker
 	}
 
 	/// <summary>
-	/// Returns an anonymous object holding Data, one entry per field widget; Data is empty when the
+	/// Returns an anonymous object holding fields, one entry per field widget; fields is empty when the
 	/// form has no fields.
 	/// </summary>
 	public object ExtractAcroForm(PdfReader reader)
@@ -22,7 +22,7 @@ public class AcroFormWorker
 		{
 			return new
 			{
-				Data = new List<object>()
+				fields = new List<object>()
 			};
 		}
 
@@ -186,7 +186,7 @@ public class AcroFormWorker
 
 		return new
 		{
-			Data = formResult
+			fields = formResult
 		};
 	}
 }

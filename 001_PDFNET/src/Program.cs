@@ -40,7 +40,7 @@ namespace PDFNET
 						return 1;
 				}
 			}
-			catch (Exception ex) when (ex is PasswordException || ex is BadPasswordException)
+			catch (Exception ex) when (ex is PasswordException || ex is BadPasswordException || ex is iTextSharp.text.pdf.BadPasswordException)
 			{
 				Console.Error.WriteLine("password needed or wrong: " + ex.Message);
 				return ExitPassword;
