@@ -51,8 +51,8 @@ public class AcroFormWorker
 					?? 0;
 
 				// Default value (DV): value > mergedDict
-				string defaultValue = value.GetAsString(PdfName.Dv)?.ToString()
-					?? field.GetAsString(PdfName.Dv)?.ToString();
+				string defaultValue = value.GetAsString(PdfName.Dv)?.ToUnicodeString()
+					?? field.GetAsString(PdfName.Dv)?.ToUnicodeString();
 
 				// Appearance (DA): value > mergedDict
 				string appearance = value.GetAsString(PdfName.Da)?.ToString()

@@ -90,17 +90,17 @@ public class AnnotationInfo
 		else if (PdfName.Text.Equals(subtype))
 		{
 			info.AnnotationType = "Text";
-			info.Contents = annot.GetAsString(PdfName.Contents)?.ToString();
+			info.Contents = annot.GetAsString(PdfName.Contents)?.ToUnicodeString();
 		}
 		else if (PdfName.Stamp.Equals(subtype))
 		{
 			info.AnnotationType = "Stamp";
-			info.Contents = annot.GetAsString(PdfName.Contents)?.ToString();
+			info.Contents = annot.GetAsString(PdfName.Contents)?.ToUnicodeString();
 		}
 		else if (PdfName.Highlight.Equals(subtype))
 		{
 			info.AnnotationType = "Highlight";
-			info.Contents = annot.GetAsString(PdfName.Contents)?.ToString();
+			info.Contents = annot.GetAsString(PdfName.Contents)?.ToUnicodeString();
 		}
 		else
 		{
