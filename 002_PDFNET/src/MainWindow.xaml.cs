@@ -221,7 +221,7 @@ namespace PDFNET
                 {
                     // The page entry exists but has no rendered image yet, so it is loaded now and
                     // made the selected page.
-                    PageRawInfo page = viewModel.PageVM.RunWorkerPage(viewModel.tempPdfPath_d, "", selected.PageNumber);
+                    PageRawInfo page = viewModel.PageVM.RunWorkerPage(viewModel.tempPdfPath_d, "", selected.OriginalPageNumber);
                     viewModel.PageVM.SelectedPage = page;
                 }
 
