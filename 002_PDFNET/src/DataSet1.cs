@@ -1,7 +1,7 @@
 // DataSet1: the typed DataSet of the placed objects, the stamp catalogue and the undo log.
 // Hand-written in the shape of a Visual Studio typed DataSet (System.Data only, no WPF), with the
 // tables, column orders and types that the program's code reads and writes.
-// Like a generated DataSet, it is nullable-oblivious: string setters take null and store DBNull.
+// Like a generated DataSet, it is nullable-oblivious: string setters take null, which is stored as DBNull.
 #nullable disable
 using System;
 using System.Data;
@@ -57,7 +57,6 @@ public class DataSet1 : DataSet
         protected T Val<T>(string column) where T : struct
             => this[column] is T v ? v : Table.Columns[column].DefaultValue is T d ? d : default;
 
-        protected void Set(string column, object value) => this[column] = value ?? DBNull.Value;
     }
 
     public class DataTableStampPlacementDataTable : TypedTable<DataTableStampPlacementRow>
@@ -68,9 +67,6 @@ public class DataSet1 : DataSet
             ("zindex", typeof(int), 0), ("Width", typeof(double), 0.0), ("Height", typeof(double), 0.0),
             ("URL", typeof(string), null)) { }
 
-        public DataTableStampPlacementRow NewDataTableStampPlacementRow() => (DataTableStampPlacementRow)NewRow();
-        public void AddDataTableStampPlacementRow(DataTableStampPlacementRow row) => Rows.Add(row);
-        protected override DataTable CreateInstance() => new DataTableStampPlacementDataTable();
         protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => new DataTableStampPlacementRow(builder);
     }
 
@@ -78,15 +74,15 @@ public class DataSet1 : DataSet
     {
         internal DataTableStampPlacementRow(DataRowBuilder builder) : base(builder) { }
 
-        public string ID { get => Str("ID"); set => Set("ID", value); }
-        public string filename { get => Str("filename"); set => Set("filename", value); }
+        public string ID { get => Str("ID"); set => this["ID"] = value; }
+        public string filename { get => Str("filename"); set => this["filename"] = value; }
         public float Top { get => Val<float>("Top"); set => this["Top"] = value; }
         public float Left { get => Val<float>("Left"); set => this["Left"] = value; }
         public short Rotation { get => Val<short>("Rotation"); set => this["Rotation"] = value; }
         public int zindex { get => Val<int>("zindex"); set => this["zindex"] = value; }
         public double Width { get => Val<double>("Width"); set => this["Width"] = value; }
         public double Height { get => Val<double>("Height"); set => this["Height"] = value; }
-        public string URL { get => Str("URL"); set => Set("URL", value); }
+        public string URL { get => Str("URL"); set => this["URL"] = value; }
     }
 
     public class DataTableTextPlacementDataTable : TypedTable<DataTableTextPlacementRow>
@@ -100,8 +96,6 @@ public class DataSet1 : DataSet
             ("LineSpacing", typeof(double), 1.0), ("FieldName", typeof(string), null)) { }
 
         public DataTableTextPlacementRow NewDataTableTextPlacementRow() => (DataTableTextPlacementRow)NewRow();
-        public void AddDataTableTextPlacementRow(DataTableTextPlacementRow row) => Rows.Add(row);
-        protected override DataTable CreateInstance() => new DataTableTextPlacementDataTable();
         protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => new DataTableTextPlacementRow(builder);
     }
 
@@ -109,14 +103,14 @@ public class DataSet1 : DataSet
     {
         internal DataTableTextPlacementRow(DataRowBuilder builder) : base(builder) { }
 
-        public string ID { get => Str("ID"); set => Set("ID", value); }
+        public string ID { get => Str("ID"); set => this["ID"] = value; }
         public float Left { get => Val<float>("Left"); set => this["Left"] = value; }
         public float Top { get => Val<float>("Top"); set => this["Top"] = value; }
         public short Style { get => Val<short>("Style"); set => this["Style"] = value; }
         public short Page { get => Val<short>("Page"); set => this["Page"] = value; }
-        public string URL { get => Str("URL"); set => Set("URL", value); }
-        public string Text { get => Str("Text"); set => Set("Text", value); }
-        public string Font { get => Str("Font"); set => Set("Font", value); }
+        public string URL { get => Str("URL"); set => this["URL"] = value; }
+        public string Text { get => Str("Text"); set => this["Text"] = value; }
+        public string Font { get => Str("Font"); set => this["Font"] = value; }
         public double Size { get => Val<double>("Size"); set => this["Size"] = value; }
         public int ColorARGB { get => Val<int>("ColorARGB"); set => this["ColorARGB"] = value; }
         public int BackColorARGB { get => Val<int>("BackColorARGB"); set => this["BackColorARGB"] = value; }
@@ -125,7 +119,7 @@ public class DataSet1 : DataSet
         public short Rotation { get => Val<short>("Rotation"); set => this["Rotation"] = value; }
         public int zindex { get => Val<int>("zindex"); set => this["zindex"] = value; }
         public double LineSpacing { get => Val<double>("LineSpacing"); set => this["LineSpacing"] = value; }
-        public string FieldName { get => Str("FieldName"); set => Set("FieldName", value); }
+        public string FieldName { get => Str("FieldName"); set => this["FieldName"] = value; }
     }
 
     public class DataTableRectPlacementDataTable : TypedTable<DataTableRectPlacementRow>
@@ -137,9 +131,6 @@ public class DataSet1 : DataSet
             ("Width", typeof(double), 0.0), ("Height", typeof(double), 0.0), ("Rotation", typeof(short), (short)0),
             ("zindex", typeof(int), 0)) { }
 
-        public DataTableRectPlacementRow NewDataTableRectPlacementRow() => (DataTableRectPlacementRow)NewRow();
-        public void AddDataTableRectPlacementRow(DataTableRectPlacementRow row) => Rows.Add(row);
-        protected override DataTable CreateInstance() => new DataTableRectPlacementDataTable();
         protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => new DataTableRectPlacementRow(builder);
     }
 
@@ -147,12 +138,12 @@ public class DataSet1 : DataSet
     {
         internal DataTableRectPlacementRow(DataRowBuilder builder) : base(builder) { }
 
-        public string ID { get => Str("ID"); set => Set("ID", value); }
-        public string ShapeType { get => Str("ShapeType"); set => Set("ShapeType", value); }
+        public string ID { get => Str("ID"); set => this["ID"] = value; }
+        public string ShapeType { get => Str("ShapeType"); set => this["ShapeType"] = value; }
         public float Left { get => Val<float>("Left"); set => this["Left"] = value; }
         public float Top { get => Val<float>("Top"); set => this["Top"] = value; }
         public short Style { get => Val<short>("Style"); set => this["Style"] = value; }
-        public string URL { get => Str("URL"); set => Set("URL", value); }
+        public string URL { get => Str("URL"); set => this["URL"] = value; }
         public double Size { get => Val<double>("Size"); set => this["Size"] = value; }
         public int ColorARGB { get => Val<int>("ColorARGB"); set => this["ColorARGB"] = value; }
         public double Width { get => Val<double>("Width"); set => this["Width"] = value; }
@@ -174,9 +165,6 @@ public class DataSet1 : DataSet
     {
         public DataTableStampDataTable() : base("DataTableStamp", StampColumns) { }
 
-        public DataTableStampRow NewDataTableStampRow() => (DataTableStampRow)NewRow();
-        public void AddDataTableStampRow(DataTableStampRow row) => Rows.Add(row);
-        protected override DataTable CreateInstance() => new DataTableStampDataTable();
         protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => new DataTableStampRow(builder);
     }
 
@@ -184,16 +172,13 @@ public class DataSet1 : DataSet
     {
         internal DataTableStampRow(DataRowBuilder builder) : base(builder) { }
 
-        public string filename { get => Str("filename"); set => Set("filename", value); }
+        public string filename { get => Str("filename"); set => this["filename"] = value; }
     }
 
     public class DataTableTempStampDataTable : TypedTable<DataTableTempStampRow>
     {
         public DataTableTempStampDataTable() : base("DataTableTempStamp", StampColumns) { }
 
-        public DataTableTempStampRow NewDataTableTempStampRow() => (DataTableTempStampRow)NewRow();
-        public void AddDataTableTempStampRow(DataTableTempStampRow row) => Rows.Add(row);
-        protected override DataTable CreateInstance() => new DataTableTempStampDataTable();
         protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => new DataTableTempStampRow(builder);
     }
 
@@ -212,7 +197,6 @@ public class DataSet1 : DataSet
 
         public DataTableLOGRow NewDataTableLOGRow() => (DataTableLOGRow)NewRow();
         public void AddDataTableLOGRow(DataTableLOGRow row) => Rows.Add(row);
-        protected override DataTable CreateInstance() => new DataTableLOGDataTable();
         protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => new DataTableLOGRow(builder);
     }
 
@@ -221,12 +205,12 @@ public class DataSet1 : DataSet
         internal DataTableLOGRow(DataRowBuilder builder) : base(builder) { }
 
         public int index { get => Val<int>("index"); set => this["index"] = value; }
-        public string Action { get => Str("Action"); set => Set("Action", value); }
-        public string TableName { get => Str("TableName"); set => Set("TableName", value); }
-        public string ID { get => Str("ID"); set => Set("ID", value); }
-        public string Param_JSON1 { get => Str("Param_JSON1"); set => Set("Param_JSON1", value); }
-        public string Param_JSON2 { get => Str("Param_JSON2"); set => Set("Param_JSON2", value); }
-        public string Param_JSON3 { get => Str("Param_JSON3"); set => Set("Param_JSON3", value); }
+        public string Action { get => Str("Action"); set => this["Action"] = value; }
+        public string TableName { get => Str("TableName"); set => this["TableName"] = value; }
+        public string ID { get => Str("ID"); set => this["ID"] = value; }
+        public string Param_JSON1 { get => Str("Param_JSON1"); set => this["Param_JSON1"] = value; }
+        public string Param_JSON2 { get => Str("Param_JSON2"); set => this["Param_JSON2"] = value; }
+        public string Param_JSON3 { get => Str("Param_JSON3"); set => this["Param_JSON3"] = value; }
     }
 
     // Redo payloads, added positionally as (index, Param_JSON1, Param_JSON2).
@@ -235,9 +219,6 @@ public class DataSet1 : DataSet
         public DataTableRedoDataTable() : base("DataTableRedo",
             ("index", typeof(int), 0), ("Param_JSON1", typeof(string), null), ("Param_JSON2", typeof(string), null)) { }
 
-        public DataTableRedoRow NewDataTableRedoRow() => (DataTableRedoRow)NewRow();
-        public void AddDataTableRedoRow(DataTableRedoRow row) => Rows.Add(row);
-        protected override DataTable CreateInstance() => new DataTableRedoDataTable();
         protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => new DataTableRedoRow(builder);
     }
 
@@ -251,9 +232,6 @@ public class DataSet1 : DataSet
     {
         public DataTableAcroFieldMasterDataTable() : base("DataTableAcroFieldMaster", ("Page", typeof(short), (short)0)) { }
 
-        public DataTableAcroFieldMasterRow NewDataTableAcroFieldMasterRow() => (DataTableAcroFieldMasterRow)NewRow();
-        public void AddDataTableAcroFieldMasterRow(DataTableAcroFieldMasterRow row) => Rows.Add(row);
-        protected override DataTable CreateInstance() => new DataTableAcroFieldMasterDataTable();
         protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => new DataTableAcroFieldMasterRow(builder);
     }
 
