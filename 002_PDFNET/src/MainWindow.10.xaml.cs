@@ -39,7 +39,6 @@ using Color = System.Windows.Media.Color;
 using Graphics = System.Drawing.Graphics;
 using Image = System.Windows.Controls.Image;
 using Matrix = System.Windows.Media.Matrix;
-using Operation = System.Windows.Documents.Operation;
 using Path = System.IO.Path;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using ws = System.Windows;

@@ -11,14 +11,10 @@ using System.Windows.Threading;
 using System.Windows.Forms;
 using System.Windows.Shell;
 using PdfiumViewer;
-using PdfiumViewer.Enums;
-using PdfiumViewer.Interfaces;
-using PdfiumViewer.Native;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Core;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using S = PDFNET.Strings;
 using Window = System.Windows.Window;
 using MediaBrush = System.Windows.Media.Brush;
 using MediaBrushes = System.Windows.Media.Brushes;
@@ -47,7 +43,6 @@ using Clipboard = System.Windows.Clipboard;
 using ClipboardFormat = System.Windows.DataFormats;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
-using EasyBaas;
 using PDFNET.Controls;
 
 

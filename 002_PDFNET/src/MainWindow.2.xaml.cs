@@ -165,7 +165,7 @@ namespace PDFNET
                     row2["FieldName"] = viewModel.WordVM.FieldName;
 
                     string Text = viewModel.WordVM.TextContent;
-                    int size = viewModel.WordVM.SelectedFontSize;
+                    var size = viewModel.WordVM.SelectedFontSize;
                     string spdfFont = viewModel.WordVM.SelectedPdfFont;
                     int iStyle = 0;
 

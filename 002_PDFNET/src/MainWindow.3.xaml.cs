@@ -367,7 +367,7 @@ namespace PDFNET
             }
             // Page numbers are renumbered once, after all moves, so each iteration works from the
             // numbers the pages had before the batch.
-            viewModel.PageVM.UpdatePageNumbers(updatePDF: true);
+            viewModel.PageVM.UpdatePageNumbers(true);
         }
 
         private void MoveDown_Click(object sender, RoutedEventArgs e)
@@ -406,7 +406,7 @@ namespace PDFNET
                 int index = oriPageNumber - 1; // convert to 0-based
                 viewModel.PageVM.MovePageDown(index);
             }
-            viewModel.PageVM.UpdatePageNumbers(updatePDF: true);
+            viewModel.PageVM.UpdatePageNumbers(true);
         }
 
         private void canvas_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)

@@ -39,8 +39,6 @@ using Microsoft.Web.WebView2.Wpf;
 using Image = System.Windows.Controls.Image;
 using Panel = System.Windows.Controls.Panel;
 using static System.Runtime.CompilerServices.RuntimeHelpers;
-using ShapeType = PDFNET.App.DocumentEditor.ShapeType;
-using static PDFNET.App.DocumentEditor;
 using static PDFNET.MainWindow;
 
 namespace PDFNET

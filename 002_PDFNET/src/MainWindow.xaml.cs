@@ -281,10 +281,10 @@ namespace PDFNET
 
             // 20260923 ここから
             // viewModel.CurrentPageWidthを取得 72dpi換算した横幅がviewModel.CurrentPageWidthW,
-            viewModel.CurrentSourceClearOption = viewModel.PdfPages[pageNumber - 1].SourceClearOption;
+            viewModel.CurrentSourceClearOption = viewModel.PageVM.PdfPages[pageNumber - 1].SourceClearOption;
             // Both clear options are copied from the page entry before the size block, so they are
             // set even if reading the sizes throws.
-            viewModel.CurrentConverterClearOption = viewModel.PdfPages[pageNumber - 1].ConverterClearOption;
+            viewModel.CurrentConverterClearOption = viewModel.PageVM.PdfPages[pageNumber - 1].ConverterClearOption;
 
 
             // PdfPages is indexed by pageNumber - 1, so pageNumber must run from 1 to the page
@@ -293,10 +293,10 @@ namespace PDFNET
             try
             {
                 // PageWidthは不明
-                viewModel.CurrentPageWidthW = viewModel.PdfPages[pageNumber - 1].PageWidthW;
-                viewModel.CurrentPageHeightH = viewModel.PdfPages[pageNumber - 1].PageHeightH;
-                viewModel.CurrentImageWidthW = viewModel.PdfPages[pageNumber - 1].ImageWidth;
-                viewModel.CurrentImageHeightH = viewModel.PdfPages[pageNumber - 1].ImageHeight;
+                viewModel.CurrentPageWidthW = viewModel.PageVM.PdfPages[pageNumber - 1].PageWidthW;
+                viewModel.CurrentPageHeightH = viewModel.PageVM.PdfPages[pageNumber - 1].PageHeightH;
+                viewModel.CurrentImageWidthW = viewModel.PageVM.PdfPages[pageNumber - 1].ImageWidth;
+                viewModel.CurrentImageHeightH = viewModel.PageVM.PdfPages[pageNumber - 1].ImageHeight;
 
 
                 // ここから選択中ページの　「拡大縮小率」を決める

@@ -1,4 +1,3 @@
-using valsario.pdfems;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

@@ -219,7 +219,26 @@ public class mainViewModel : ViewModelBase
         }
     }
 
-    public ObservableCollection<PageInfo> PdfPages { get; } = new ObservableCollection<PageInfo>();
+    // 選択中ページの情報 (OnPageSelectionChanged が PageVM.PdfPages の項目から設定する)
+    public string tempPath => AppPaths.tempDir;
+    public string tempPdfFileName => tempPdfPath_d;
+
+    private string _imagePath = "";
+    public string ImagePath { get => _imagePath; set => SetProperty(ref _imagePath, value); }
+    private bool _currentSourceClearOption;
+    public bool CurrentSourceClearOption { get => _currentSourceClearOption; set => SetProperty(ref _currentSourceClearOption, value); }
+    private bool _currentConverterClearOption;
+    public bool CurrentConverterClearOption { get => _currentConverterClearOption; set => SetProperty(ref _currentConverterClearOption, value); }
+    private double _currentPageWidthW;
+    public double CurrentPageWidthW { get => _currentPageWidthW; set => SetProperty(ref _currentPageWidthW, value); }
+    private double _currentPageHeightH;
+    public double CurrentPageHeightH { get => _currentPageHeightH; set => SetProperty(ref _currentPageHeightH, value); }
+    private int _currentImageWidthW;
+    public int CurrentImageWidthW { get => _currentImageWidthW; set => SetProperty(ref _currentImageWidthW, value); }
+    private int _currentImageHeightH;
+    public int CurrentImageHeightH { get => _currentImageHeightH; set => SetProperty(ref _currentImageHeightH, value); }
+    private double _scaleRateByIntOnlyWhenDefault;
+    public double SCALERATEByIntOnlyWhenDefault { get => _scaleRateByIntOnlyWhenDefault; set => SetProperty(ref _scaleRateByIntOnlyWhenDefault, value); }
 
     public ObservableCollection<string> HistoryFiles { get; } = new();
 

@@ -252,8 +252,8 @@ namespace PDFNET
                     {
                         short rotation_row = row.Rotation;
 
-                        float dWidth = row.Width;
-                        float dHeight = row.Height;
+                        float dWidth = (float)row.Width;
+                        float dHeight = (float)row.Height;
 
                         double rectWidthTmp = dWidth;
                         double rectHeightTmp = dHeight;
