@@ -86,4 +86,35 @@ namespace PDFNET
             throw new NotSupportedException();
         }
     }
+
+    /// <summary>
+    /// ページ画像のパス → 画像。ファイルを掴まないよう読み込んだら閉じる（一時フォルダは新規作成時に消すため）。
+    /// パスが無い・読めない時は null（何も表示しない）。
+    /// </summary>
+    public class ImagePathConverter : IValueConverter
+    {
+        public object? Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            if (value is not string path || !System.IO.File.Exists(path)) return null;
+            try
+            {
+                var bitmap = new System.Windows.Media.Imaging.BitmapImage();
+                bitmap.BeginInit();
+                bitmap.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                bitmap.UriSource = new Uri(path);
+                bitmap.EndInit();
+                bitmap.Freeze();
+                return bitmap;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
 }
