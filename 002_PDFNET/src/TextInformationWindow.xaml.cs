@@ -198,6 +198,7 @@ namespace PDFNET
         {
             return FindVisualChild<ScrollViewer>(rtb);
         }
+        private static T? FindVisualChild<T>(DependencyObject parent) where T : DependencyObject => MainWindow.FindChild<T>(parent);
         private void ScrollToIndex(RichTextBox rtb, FlowDocument doc, int index)
         {
             TextPointer tp = GetTextPointerAt(doc, index);
