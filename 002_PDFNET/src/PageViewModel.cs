@@ -73,12 +73,12 @@ namespace PDFNET
             get => _selectedPageIndex;
             set
             {
+                // 番号で選ばれた時も（同じ番号でも）SelectedPage をそのページにする（表示・拡大率・注釈は SelectedPage を読む）
+                if (value >= 0 && value < PdfPages.Count) SelectedPage = PdfPages[value.Value];
                 if (_selectedPageIndex != value)
                 {
                     _selectedPageIndex = value;
                     OnPropertyChanged(nameof(SelectedPageIndex));                // 値変更時に通知
-                    // 番号で選ばれた時も SelectedPage をそのページにする（表示・拡大率・注釈は SelectedPage を読む）
-                    if (value >= 0 && value < PdfPages.Count) SelectedPage = PdfPages[value.Value];
                     CurrentPage = SelectedPageIndex + 1;
                     // Handlers get the 1-based page number, so selecting index 0 reports page 1.
                     PageSelectionChanged?.Invoke(CurrentPage.Value);
