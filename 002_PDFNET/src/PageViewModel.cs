@@ -73,6 +73,8 @@ namespace PDFNET
             get => _selectedPageIndex;
             set
             {
+                // 番号で選ばれた時も（同じ番号でも）SelectedPage をそのページにする（表示・拡大率・注釈は SelectedPage を読む）
+                if (value >= 0 && value < PdfPages.Count) SelectedPage = PdfPages[value.Value];
                 if (_selectedPageIndex != value)
                 {
                     _selectedPageIndex = value;
