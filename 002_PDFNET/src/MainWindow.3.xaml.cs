@@ -301,20 +301,7 @@ namespace PDFNET
                 int? selectedIndex = vm.PageVM.SelectedPageIndex;
                 if (recordLOG)
                 {
-                    string param1File = System.IO.Path.Combine(AppPaths.tempDir, "LOG_Param1_");
-                    string param2File = System.IO.Path.Combine(AppPaths.tempDir, "LOG_Param2_");
-                    // The log row is added first to obtain undoIndex, and the snapshot file names
-                    // are then suffixed with it. The names handed to Add2logRow carry no index.
-                    viewModel.undoIndex = viewModel.Add2logRow("DeletePage", null, null, param1File, param2File);
-                    param1File = System.IO.Path.Combine(AppPaths.tempDir, "LOG_Param1_" + viewModel.undoIndex);
-                    param2File = System.IO.Path.Combine(AppPaths.tempDir, "LOG_Param2_" + viewModel.undoIndex);
-                    //save PageVM and dataSet1 to temp undo file, in case of "Force Quit"
-                    string jsonFile = JsonConvert.SerializeObject(viewModel.PageVM, Newtonsoft.Json.Formatting.Indented);
-                    string jsonConfig = JsonConvert.SerializeObject(viewModel.dataSet1, Newtonsoft.Json.Formatting.Indented);
-                    // The full page model and dataset are written to disk before deleting, so the
-                    // state can be restored even after a forced quit.
-                    File.WriteAllText(param1File, jsonFile, System.Text.Encoding.UTF8);
-                    File.WriteAllText(param2File, jsonConfig, System.Text.Encoding.UTF8);
+                    LogPageSnapshot("DeletePage");
                 }
                 // Overlays are cleared before deletion so no annotations of the removed page stay
                 // on screen.
