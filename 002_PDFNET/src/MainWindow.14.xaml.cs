@@ -148,6 +148,51 @@ namespace PDFNET
 
         #endregion
 
+        #region テキスト
+
+        /// <summary>
+        /// テキスト配置の開始：wordWindow で新しいテキストを作り、マウスに付けて動かし（DrawText）、クリックした所に置く。
+        /// </summary>
+        private void btnText_Click(object sender, RoutedEventArgs e)
+        {
+            if (viewModel.PageVM.SelectedPage == null) return;
+            viewModel.CurrentMode = CanvasMode.None;
+
+            wordWindow ev = new wordWindow(viewModel, ReservedFieldNames("")) { Owner = this };
+            if (ev.ShowDialog() != true || string.IsNullOrEmpty(viewModel.WordVM.TextContent)) return;
+
+            double pt = viewModel.WordVM.FontSize * 96.0 / 72.0;
+            TextBlock tb = new TextBlock
+            {
+                Text = viewModel.WordVM.TextContent,
+                FontFamily = viewModel.WordVM.FontFamily,
+                FontSize = pt,
+                Foreground = viewModel.WordVM.ForegroundBrush,
+                Background = viewModel.WordVM.BackgroundBrush,
+                FontWeight = viewModel.WordVM.FontWeight,
+                FontStyle = viewModel.WordVM.FontStyle,
+                TextDecorations = viewModel.WordVM.TextBoxTextDecorations,
+                LineHeight = pt * viewModel.WordVM.LineSpacing,
+                LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
+                IsHitTestVisible = false
+            };
+            if (!string.IsNullOrEmpty(viewModel.WordVM.linkText)) LinkProperties.SetLinkTarget(tb, viewModel.WordVM.linkText);
+            // 置いた時と同じ見た目（ページの回転を戻し、拡大率で拡大）で、中心をマウスに合わせる
+            var dpi = VisualTreeHelper.GetDpi(canvasOverlay);
+            tb.RenderTransformOrigin = new Point(0.5, 0.5);
+            tb.RenderTransform = new TransformGroup
+            {
+                Children = { new RotateTransform(-viewModel.PageVM.SelectedPage.Rotation), new ScaleTransform(viewModel.Zoom * dpi.DpiScaleX, viewModel.Zoom * dpi.DpiScaleY) }
+            };
+            Panel.SetZIndex(tb, zindex + 1);
+            canvasOverlay.Children.Add(tb);
+            floatingStampTexts.Add(tb);
+            initialOffsets[tb] = new Point(0, 0);
+            viewModel.CurrentMode = CanvasMode.DrawText;
+        }
+
+        #endregion
+
         #region キャンバス
 
         /// <summary>
