@@ -243,6 +243,18 @@ namespace PDFNET
             // RedrawStampForCurrentPage は1件ごとに zindex を戻すので、最大値に揃える
             zindex = top;
 
+            // PDF 自体のリンク注釈（PDF ポイント・左下原点）を、クリックでリンク先を開く枠として置く
+            double scale = page.WidthPt > 0 ? imagePage.ActualWidth / page.WidthPt : 0;
+            double imageX = (canvasGrid.Width - imagePage.ActualWidth) / 2;
+            double imageY = (canvasGrid.Height - imagePage.ActualHeight) / 2;
+            foreach (AnnotationItem a in viewModel.annotations.annotations.Where(a => a.page == page.PageNumber && a.AnnotationType == "Link" && a.RectObj != null && !string.IsNullOrEmpty(a.Target)))
+            {
+                var r = a.RectObj!;
+                var rect = new System.Windows.Shapes.Rectangle { Width = Math.Abs(r.x2 - r.x1) * scale, Height = Math.Abs(r.y2 - r.y1) * scale, Fill = Brushes.Transparent, Cursor = System.Windows.Input.Cursors.Hand };
+                LinkProperties.SetLinkTarget(rect, a.Target!);
+                setAnnotationRectToCanvasOL(rect, imageX + Math.Min(r.x1, r.x2) * scale, imageY + (page.HeightPt - Math.Max(r.y1, r.y2)) * scale, 0, zindex + 1);
+            }
+
             if (HitsByPage.TryGetValue(page.PageNumber, out var hits) && page.WidthPt > 0)
             {
                 foreach (SearchHit hit in hits)
