@@ -222,6 +222,7 @@ namespace PDFNET
                     // The page entry exists but has no rendered image yet, so it is loaded now and
                     // made the selected page.
                     PageRawInfo page = viewModel.PageVM.RunWorkerPage(viewModel.tempPdfPath_d, "", selected.OriginalPageNumber);
+                    page.PageNumber = selected.PageNumber;
                     viewModel.PageVM.SelectedPage = page;
                 }
 

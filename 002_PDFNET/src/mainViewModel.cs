@@ -1718,7 +1718,7 @@ public class mainViewModel : ViewModelBase
                             // Shifting them by the existing page count places them on the merged
                             // pages. For example, with 10 existing pages, annotation page 2
                             // becomes page 12.
-                            int _addpagenum = PageVM.PdfPages.Count - tmp;
+                            int _addpagenum = pages.Count - tmp;
                             bEdited = true;
                             string new_annotfile = File.ReadAllText(annotationjson);
                             AnnotationDefinition new_annotations = JsonConvert.DeserializeObject<AnnotationDefinition>(new_annotfile);

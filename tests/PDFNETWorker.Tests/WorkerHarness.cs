@@ -10,6 +10,12 @@ namespace PDFNETWorker.Tests
 	/// </summary>
 	public static class Worker
 	{
+		/// <summary>
+		/// The worker's work folder exists before any test clears a file in it.
+		/// </summary>
+		[System.Runtime.CompilerServices.ModuleInitializer]
+		internal static void CreateWorkFolder() => Directory.CreateDirectory(AppPaths.tempDir);
+
 		public static (int Code, string Out, string Err) Run(params string[] args)
 		{
 			var stdout = Console.Out;
