@@ -62,8 +62,8 @@ namespace PDFNET
 			if (File.Exists(target)) readers.Add(new PdfReader(File.ReadAllBytes(target)));
 			readers.Add(source);
 			Save(target, readers.ToArray());
-			WriteJson(acroformJson, fields);
-			WriteJson(Path.Combine(AppPaths.tempDir, "annotation.json"), new { annotations });
+			Program.WriteJson(acroformJson, fields);
+			Program.WriteJson(Path.Combine(AppPaths.tempDir, "annotation.json"), new { annotations });
 			return 0;
 		}
 
@@ -105,7 +105,7 @@ namespace PDFNET
 			}
 			Rectangle size = reader.GetPageSizeWithRotation(first);
 			float sheetW = Math.Max(size.Width, size.Height), sheetH = Math.Min(size.Width, size.Height);
-			WriteFile(output, stream =>
+			Program.WriteAtomic(output, stream =>
 			{
 				var doc = new Document(new Rectangle(sheetW, sheetH), 0, 0, 0, 0);
 				var writer = PdfWriter.GetInstance(doc, stream);
@@ -206,38 +206,12 @@ namespace PDFNET
 		/// </summary>
 		static void Save(string dest, params PdfReader[] readers)
 		{
-			WriteFile(dest, stream =>
+			Program.WriteAtomic(dest, stream =>
 			{
 				var copy = new PdfCopyFields(stream);
 				foreach (var reader in readers) copy.AddDocument(reader);
 				copy.Close();
 			});
-		}
-
-		static void WriteJson(string path, object value)
-		{
-			WriteFile(path, stream =>
-			{
-				using var writer = new StreamWriter(stream);
-				writer.Write(JsonConvert.SerializeObject(value));
-			});
-		}
-
-		/// <summary>
-		/// Writes through a temporary file beside path and moves it into place; on failure nothing is left.
-		/// </summary>
-		static void WriteFile(string path, Action<Stream> write)
-		{
-			string tmp = path + "." + Path.GetRandomFileName() + ".tmp";
-			try
-			{
-				using (var stream = new FileStream(tmp, FileMode.CreateNew)) write(stream);
-				File.Move(tmp, path, true);
-			}
-			finally
-			{
-				if (File.Exists(tmp)) File.Delete(tmp);
-			}
 		}
 	}
 }

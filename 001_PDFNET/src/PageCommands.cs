@@ -36,7 +36,7 @@ namespace PDFNET
 			var (pdf, password) = Program.SplitPathPassword(Program.Arg(args, 1, "pdf"));
 			string jsonPath = Program.Arg(args, 2, "json");
 			int count = WithDocument(pdf, password, Pdfium.FPDF_GetPageCount);
-			WriteAtomic(jsonPath, tmp => File.WriteAllText(tmp, JsonConvert.SerializeObject(new { PageCount = count })));
+			Program.WriteJson(jsonPath, new { PageCount = count });
 			return 0;
 		}
 
@@ -46,7 +46,7 @@ namespace PDFNET
 			int pageIndex = int.Parse(Program.Arg(args, 2, "pageIndex"));
 			string jsonPath = Program.Arg(args, 3, "json");
 			PageRawInfo info = RenderPage(pdf, password, pageIndex);
-			WriteAtomic(jsonPath, tmp => File.WriteAllText(tmp, JsonConvert.SerializeObject(info)));
+			Program.WriteJson(jsonPath, info);
 			return 0;
 		}
 
@@ -67,27 +67,24 @@ namespace PDFNET
 		static int AppendBlankPage(string pdf, float width, float height)
 		{
 			int pageNumber = 1;
-			WriteAtomic(pdf, tmp =>
+			Program.WriteAtomic(pdf, output =>
 			{
-				using (var output = new FileStream(tmp, FileMode.Create))
+				if (File.Exists(pdf))
 				{
-					if (File.Exists(pdf))
-					{
-						var reader = new PdfReader(ReadShared(pdf));
-						pageNumber = reader.NumberOfPages + 1;
-						var stamper = new PdfStamper(reader, output);
-						stamper.InsertPage(pageNumber, new Rectangle(width, height));
-						stamper.Close();
-						reader.Close();
-					}
-					else
-					{
-						var document = new Document(new Rectangle(width, height));
-						var writer = PdfWriter.GetInstance(document, output);
-						document.Open();
-						writer.PageEmpty = false;
-						document.Close();
-					}
+					var reader = new PdfReader(ReadShared(pdf));
+					pageNumber = reader.NumberOfPages + 1;
+					var stamper = new PdfStamper(reader, output);
+					stamper.InsertPage(pageNumber, new Rectangle(width, height));
+					stamper.Close();
+					reader.Close();
+				}
+				else
+				{
+					var document = new Document(new Rectangle(width, height));
+					var writer = PdfWriter.GetInstance(document, output);
+					document.Open();
+					writer.PageEmpty = false;
+					document.Close();
 				}
 			});
 			return pageNumber;
@@ -121,7 +118,7 @@ namespace PDFNET
 						var imageInfo = new SKImageInfo(pixelWidth, pixelHeight, SKColorType.Bgra8888, SKAlphaType.Opaque);
 						using (var image = SKImage.FromPixels(imageInfo, Pdfium.FPDFBitmap_GetBuffer(bitmap), Pdfium.FPDFBitmap_GetStride(bitmap)))
 						using (var data = image.Encode(SKEncodedImageFormat.Png, 100))
-							WriteAtomic(png, tmp => { using (var stream = File.Create(tmp)) data.SaveTo(stream); });
+							Program.WriteAtomic(png, stream => data.SaveTo(stream));
 					}
 					finally
 					{
@@ -189,23 +186,6 @@ namespace PDFNET
 			{
 				stream.CopyTo(memory);
 				return memory.ToArray();
-			}
-		}
-
-		/// <summary>
-		/// Writes path through a temporary name beside it and moves it into place.
-		/// </summary>
-		static void WriteAtomic(string path, Action<string> write)
-		{
-			string tmp = path + "." + Guid.NewGuid().ToString("N").Substring(0, 8) + ".tmp";
-			try
-			{
-				write(tmp);
-				File.Move(tmp, path, true);
-			}
-			finally
-			{
-				if (File.Exists(tmp)) File.Delete(tmp);
 			}
 		}
 	}

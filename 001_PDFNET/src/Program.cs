@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using iTextSharp.text.exceptions;
+using Newtonsoft.Json;
 
 namespace PDFNET
 {
@@ -68,6 +69,33 @@ namespace PDFNET
 		{
 			if (args.Length <= index) throw new ArgumentException(args[0] + ": missing argument " + name);
 			return args[index];
+		}
+
+		/// <summary>
+		/// Writes path through a temporary file beside it and moves it into place, so a failed or killed
+		/// write leaves nothing half-written there.
+		/// </summary>
+		public static void WriteAtomic(string path, Action<Stream> write)
+		{
+			string tmp = path + "." + Path.GetRandomFileName() + ".tmp";
+			try
+			{
+				using (var stream = new FileStream(tmp, FileMode.CreateNew)) write(stream);
+				File.Move(tmp, path, true);
+			}
+			finally
+			{
+				if (File.Exists(tmp)) File.Delete(tmp);
+			}
+		}
+
+		public static void WriteJson(string path, object value)
+		{
+			WriteAtomic(path, stream =>
+			{
+				using var writer = new StreamWriter(stream);
+				writer.Write(JsonConvert.SerializeObject(value));
+			});
 		}
 
 		/// <summary>

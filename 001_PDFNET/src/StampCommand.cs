@@ -40,7 +40,6 @@ namespace PDFNET
 				.OrderBy(r => Int(r, "zindex")).ToList();
 
 			var reader = new PdfReader(inputPdf);
-			string tmp = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(outputPdf)), Path.GetRandomFileName());
 			try
 			{
 				foreach (var row in rows)
@@ -49,7 +48,7 @@ namespace PDFNET
 					if (page < 1 || page > reader.NumberOfPages)
 						throw new ArgumentException($"stamp: {row.Table.TableName} row {Str(row, "ID")} is on page {page}, but the PDF has {reader.NumberOfPages} pages");
 				}
-				using (var output = new FileStream(tmp, FileMode.Create))
+				Program.WriteAtomic(outputPdf, output =>
 				{
 					var stamper = new PdfStamper(reader, output);
 					stamper.RotateContents = false;
@@ -61,13 +60,11 @@ namespace PDFNET
 					foreach (var row in rows)
 						drawer.Draw(row);
 					stamper.Close();
-				}
-				File.Move(tmp, outputPdf, true);
+				});
 			}
 			finally
 			{
 				reader.Close();
-				if (File.Exists(tmp)) File.Delete(tmp);
 			}
 			return 0;
 		}
