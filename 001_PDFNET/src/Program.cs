@@ -97,15 +97,6 @@ namespace PDFNET
 				writer.Write(JsonConvert.SerializeObject(value));
 			});
 		}
-
-		/// <summary>
-		/// The command that is not delivered yet.
-		/// </summary>
-		public static int NotAvailable(string[] args)
-		{
-			Console.Error.WriteLine(args[0] + ": not available yet");
-			return 1;
-		}
 	}
 
 	/// <summary>

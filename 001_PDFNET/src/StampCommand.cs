@@ -458,6 +458,9 @@ namespace PDFNET
 				}
 				var annotation = new PdfAnnotation(stamper.Writer, (float)llx, (float)lly, (float)urx, (float)ury, action);
 				annotation.Put(PdfName.Border, new PdfBorderArray(0, 0, 0));
+				// Written and marked used first, so that AddAnnotation does not turn the unrotated /Rect by /Rotate.
+				stamper.Writer.AddToBody(annotation, annotation.IndirectReference);
+				annotation.SetUsed();
 				stamper.AddAnnotation(annotation, page);
 			}
 		}

@@ -43,7 +43,7 @@ namespace BarcodeStandard
                 Type.Code39 => BarcodeFormat.CODE_39,
                 _ => BarcodeFormat.CODE_128
             };
-            // 1 pixel a module at most; the bars are scaled to the image width below.
+            // 1 pixel a module; the modules are widened to fit the image below.
             BitMatrix matrix = writer.encode(data, format, 1, 1, new Dictionary<EncodeHintType, object> { { EncodeHintType.MARGIN, 10 } });
 
             using var surface = SKSurface.Create(new SKImageInfo(width, height));
@@ -53,11 +53,13 @@ namespace BarcodeStandard
             using var paint = new SKPaint { Color = foreColor, IsAntialias = false };
             float labelHeight = IncludeLabel ? height / 5f : 0;
             float barHeight = height - labelHeight;
-            float module = (float)width / matrix.Width;
+            // Whole pixels a module, so that every bar and gap keeps its width; the symbol centred.
+            int module = Math.Max(1, width / matrix.Width);
+            int offset = (width - module * matrix.Width) / 2;
             for (int x = 0; x < matrix.Width; x++)
             {
                 if (matrix[x, 0])
-                    canvas.DrawRect(x * module, 0, module, barHeight, paint);
+                    canvas.DrawRect(offset + x * module, 0, module, barHeight, paint);
             }
 
             if (IncludeLabel)

@@ -144,6 +144,28 @@ namespace PDFNETWorker.Tests
 		}
 
 		[Fact]
+		public void LinkOnARotatedPageStandsOverItsRow()
+		{
+			string dir = Worker.NewFolder();
+			string pdf = Path.Combine(dir, "rotated.pdf");
+			var source = new PdfReader(MakePdf(dir, 1));
+			source.GetPageN(1).Put(PdfName.Rotate, new PdfNumber(90));
+			using (var stream = new FileStream(pdf, FileMode.Create)) new PdfStamper(source, stream).Close();
+			var ds = new DataSet1();
+			AddText(ds, 1, "link", 0.3f, 0.1f).URL = "https://example.com/r";
+
+			var (code, stderr, output) = Stamp(dir, pdf, ds);
+
+			Assert.True(code == 0, stderr);
+			var reader = new PdfReader(output);
+			var rect = PdfReader.GetNormalizedRectangle(reader.GetPageN(1).GetAsArray(PdfName.Annots).GetAsDict(0).GetAsArray(PdfName.Rect));
+			reader.Close();
+			// The row's centre, in the unrotated space that the row is drawn in.
+			Assert.InRange(0.3 * W, rect.Left, rect.Right);
+			Assert.InRange(0.9 * H, rect.Bottom, rect.Top);
+		}
+
+		[Fact]
 		public void RectangleLinksToItsPageAndLineEndsInAnArrow()
 		{
 			string dir = Worker.NewFolder();
