@@ -529,7 +529,7 @@ namespace PDFNET
             if (page == null) return;
 
             ocrSelectWindow dlg = new ocrSelectWindow(json, page, viewModel.IsLicensed, rotation) { Owner = this };
-            if (dlg.ShowDialog() != true) return;
+            if (dlg.ShowDialog() != true || dlg.SelectedMode == ocrSelectWindow.OcrMode.None) return;
 
             DataSet1.DataTableTextPlacementDataTable source = dlg.SelectedMode switch
             {

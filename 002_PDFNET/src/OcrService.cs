@@ -389,8 +389,8 @@ namespace PDFNET
                 {
                     cx = (lw.CenterX / SourceBase2);
                     cy = (lw.CenterY / SourceBase);
-                    widthFraction = (lw.Width / SourceBase);
-                    heightFraction = (lw.Height / SourceBase2);
+                    widthFraction = (lw.Width / SourceBase2);
+                    heightFraction = (lw.Height / SourceBase);
                 }
 
                 double shortSide = Math.Min(lw.Width, lw.Height);

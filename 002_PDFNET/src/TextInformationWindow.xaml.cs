@@ -155,8 +155,8 @@ namespace PDFNET
         }
 
         /// <summary>
-        /// Counts only characters inside text runs. LineBreak and other elements add nothing to the
-        /// count, so charIndex is a text-character offset, not a symbol offset.
+        /// Counts characters inside text runs and one per LineBreak, as BuildUnifiedDocument numbers
+        /// the body. Other elements add nothing to the count.
         /// </summary>
         public static TextPointer GetTextPointerAt(FlowDocument doc, int charIndex)
         {
@@ -184,6 +184,11 @@ namespace PDFNET
                     }
 
                     currentIndex += text.Length;
+                }
+                else if (ctx == TextPointerContext.ElementStart && start.GetAdjacentElement(LogicalDirection.Forward) is LineBreak)
+                {
+                    // 改行も1文字として数える
+                    currentIndex++;
                 }
 
                 // 次のポインタへ進む

@@ -325,8 +325,7 @@ namespace PDFNET
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
 
-            // With no other button checked, the mode falls back to Words. That includes RbNone, so
-            // OcrMode.None is never returned from here.
+            // With no other button checked, the mode falls back to Words.
             if (RbContent.IsChecked == true)
             {
                 SelectedMode = OcrMode.Content;
@@ -334,6 +333,10 @@ namespace PDFNET
             else if (RbLines.IsChecked == true)
             {
                 SelectedMode = OcrMode.Lines;
+            }
+            else if (RbNone.IsChecked == true)
+            {
+                SelectedMode = OcrMode.None;
             }
             else
             {
