@@ -735,9 +735,8 @@ namespace PDFNET
             var row = viewModel.dataSet1.DataTableStampPlacement
                           .FirstOrDefault(r => r.ID == id);
             if (row == null) return;
-            // The stamp edit is logged without a snapshot of the row.
             viewModel.undoIndex = viewModel.Add2logRow("EditStamp",
-            viewModel.dataSet1.DataTableStampPlacement.TableName, row.ID, null, null, null);
+            viewModel.dataSet1.DataTableStampPlacement.TableName, row.ID, null, JsonConvert.SerializeObject(row.ItemArray), null);
             PresentationSource source = PresentationSource.FromVisual(this);
             double dpiScaleX = 1.0, dpiScaleY = 1.0;
             if (source != null)

@@ -438,10 +438,10 @@ namespace PDFNET
 
         private void DisableStampHitTest()
         {
-            // The backup is cleared first, so a second call in a row does not mix states. It
-            // records the current flags, though, which are already false after an earlier call.
+            // A previous backup is restored (and cleared) first, so a second call in a row, e.g.
+            // going from one drawing mode straight to 矩形, still records the original flags.
             // Calling Restore without a Disable in between does nothing.
-            hitTestBackup.Clear();
+            RestoreStampHitTest();
 
             foreach (UIElement el in canvasOverlay.Children)
             {

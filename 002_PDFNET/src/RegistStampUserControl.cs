@@ -63,7 +63,7 @@ namespace PDFNET
 
                 // Only acts when a stamp row exists. Sizes are stored as mm × 2.5 truncated to
                 // short, e.g. 10.5 mm gives 26.25, stored as 26.
-                if (SelectedStamp?.Row != null && value != null)
+                if (LastSelectedStamp?.Row != null && value != null)
                 {
                     // SelectedOption が変更されたら、DataRow の値も会わせて変更
                     StampHeight = (short)(value.Height * 2.5);  // 単位はpx。mm から px に変換
@@ -306,9 +306,12 @@ namespace PDFNET
             }
         }
 
-        public StampItem SelectedTempStamp { get; set; }
+        // 削除ボタンの IsEnabled がバインドしているので変更を通知する
+        private StampItem _selectedTempStamp;
+        public StampItem SelectedTempStamp { get => _selectedTempStamp; set { _selectedTempStamp = value; OnPropertyChanged(nameof(SelectedTempStamp)); } }
 
-        public StampItem SelectedStamp { get; set; }
+        private StampItem _selectedStamp;
+        public StampItem SelectedStamp { get => _selectedStamp; set { _selectedStamp = value; OnPropertyChanged(nameof(SelectedStamp)); } }
 
         public ICommand DeleteCommand { get; }
 
@@ -427,7 +430,7 @@ namespace PDFNET
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
         }
 
-        public void DeleteSelectedStamp(DataSet1.DataTableStampDataTable tbl)
+        public void DeleteSelectedStamp(DataTable tbl)
         {
             // Each branch removes the row from the table and the item from its collection
             // together, so both stay in step. It returns early when nothing is selected in that
@@ -587,11 +590,8 @@ namespace PDFNET
             var i = (ListView)sender;
             if (e.Key == Key.Delete) // Deleteキー
             {
-                if(i.ItemsSource is DataView v)
-                {
-                    var t = v.Table;
-                    (this.DataContext as StampListViewModel)?.DeleteSelectedStamp(t as DataSet1.DataTableStampDataTable);
-                }
+                var vm = this.DataContext as StampListViewModel;
+                vm?.DeleteSelectedStamp(i.ItemsSource == vm.StampItems ? vm.DataTableStamp : vm.DataTableTempStamp);
             }
         }
 
@@ -627,21 +627,15 @@ namespace PDFNET
         private void button_deletestamp_Click(object sender, RoutedEventArgs e)
         {
             // 同期的に、ビューモデルもしくはDataTableから削除することを優先
-            if (listview_stamp.ItemsSource is DataView v)
-            {
-                var t = v.Table;
-                (this.DataContext as StampListViewModel)?.DeleteSelectedStamp(t as DataSet1.DataTableStampDataTable);
-            }
+            var vm = this.DataContext as StampListViewModel;
+            vm?.DeleteSelectedStamp(vm.DataTableStamp);
         }
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
             // 同期的に、ビューモデルもしくはDataTableから削除することを優先
-            if (listview_tempstamp.ItemsSource is DataView v)
-            {
-                var t = v.Table;
-                (this.DataContext as StampListViewModel)?.DeleteSelectedStamp(t as DataSet1.DataTableStampDataTable);
-            }
+            var vm = this.DataContext as StampListViewModel;
+            vm?.DeleteSelectedStamp(vm.DataTableTempStamp);
         }
         private void listview_stamp_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {

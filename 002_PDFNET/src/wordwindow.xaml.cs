@@ -25,6 +25,8 @@ namespace PDFNET
         public wordWindow(mainViewModel viewModel, List<string> reservedFieldName = null, DataSet1.DataTableTextPlacementRow placementRow = null, string title = "")
         {
             InitializeComponent();
+            combobox_font.ItemsSource = Fonts.SystemFontFamilies.Select(f => f.Source).OrderBy(s => s).ToList();
+            combobox_size.ItemsSource = new List<double> { 8, 9, 10, 10.5, 11, 12, 14, 16, 18, 20, 22, 24, 26, 28, 36, 48, 72 };
             _reservedFieldName = reservedFieldName;
             _mailview = viewModel;
             _viewModel = _mailview.WordVM;
@@ -84,10 +86,8 @@ namespace PDFNET
             _viewModel.SelectedFontSize = PlacementRow.Size;
             _viewModel.SelectedPdfFont = PlacementRow.Font;
             _viewModel.linkText = PlacementRow.URL;
-            // Style is read as bit flags: 1 = bold, 2 = italic, 4 = underline. The italic and
-            // underline tests only match when the lower bits are clear. Style 3 gives 3 % 4 = 3,
-            // so italic reads false, and style 5 gives 5 % 8 = 5, so underline reads false. Keep
-            // this decoding in step with how Style is written.
+            // Style is read as bit flags: 1 = bold, 2 = italic, 4 = underline. Keep this decoding
+            // in step with how Style is written.
             if (PlacementRow.Style % 2 == 1)
             {
                 _viewModel.IsBold = true;
@@ -97,7 +97,7 @@ namespace PDFNET
                 _viewModel.IsBold = false;
             }
 
-            if (PlacementRow.Style % 4 == 2)
+            if ((PlacementRow.Style & 2) != 0)
             {
                 _viewModel.IsItalic = true;
             }
@@ -106,7 +106,7 @@ namespace PDFNET
                 _viewModel.IsItalic = false;
             }
 
-            if (PlacementRow.Style % 8 == 4)
+            if ((PlacementRow.Style & 4) != 0)
             {
                 _viewModel.IsUnderline = true;
             }
