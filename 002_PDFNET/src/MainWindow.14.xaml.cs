@@ -139,6 +139,7 @@ namespace PDFNET
 
             // 追加したページは PdfPages に直接入る
             await viewModel.OnFilesDropped(files);
+            viewModel.PageVM.UpdatePageNumbers(false);
             _ = Task.Run(() =>
             {
                 viewModel.refreshimage(viewModel.PageVM.PdfPages);

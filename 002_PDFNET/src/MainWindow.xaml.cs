@@ -586,6 +586,7 @@ namespace PDFNET
             // The order matters here: the page list and the temp PDF are cleared first, then the
             // placement tables, and the temp folder is deleted last.
             viewModel.PageVM.PdfPages.Clear();
+            viewModel.PageVM.SelectedPage = null;
             viewModel.deleteTempPDFFile();
 
             viewModel.IsFirstDrop = true;
@@ -594,6 +595,7 @@ namespace PDFNET
             viewModel.dataSet1.DataTableStampPlacement.Rows.Clear();
             viewModel.dataSet1.DataTableTextPlacement.Rows.Clear();
             viewModel.dataSet1.DataTableRectPlacement.Rows.Clear();
+            viewModel.annotations = new AnnotationDefinition();
 
             viewModel.WindowTitle = "PDF.NET";
             viewModel.tempPDFMAXPageNumber = 0;
@@ -654,6 +656,11 @@ namespace PDFNET
                 // The returned task is not awaited, so the handler returns before the directory
                 // has been processed.
                 HandleDirectorySelectionAsync(viewModel.SelectedDirectory);
+            }
+            else if (e.PropertyName == nameof(mainViewModel.CurrentScaleMode))
+            {
+                // 拡大縮小モードが変わったらページを合わせ直す（倍率指定は今の倍率のまま）
+                UpdatePageScale();
             }
 
         }

@@ -911,8 +911,8 @@ public class mainViewModel : ViewModelBase
         }
         dataSet1.DataTableAcroFieldMaster.AcceptChanges();
 
-        // AcroForm fields and annotations are moved only from source to destination, not swapped.
-        // When Dist is 0 they keep page 0 rather than being removed.
+        // AcroForm fields and annotations are swapped like the rows. When Dist is 0 they keep page 0
+        // rather than being removed.
         if (acroForms != null && acroForms.fields != null)
         {
             for (int i = 0; i < acroForms.fields.Count; i++)
@@ -921,6 +921,10 @@ public class mainViewModel : ViewModelBase
                 if (item.page == SourcePageNumber)
                 {
                     item.page = DistPageNumber;
+                }
+                else if (item.page == DistPageNumber)
+                {
+                    item.page = SourcePageNumber;
                 }
             }
         }
@@ -932,6 +936,10 @@ public class mainViewModel : ViewModelBase
                 if (item.page == SourcePageNumber)
                 {
                     item.page = DistPageNumber;
+                }
+                else if (item.page == DistPageNumber)
+                {
+                    item.page = SourcePageNumber;
                 }
             }
         }
@@ -957,6 +965,7 @@ public class mainViewModel : ViewModelBase
             // Placement rows must be removed before renumbering. Otherwise they would be carried
             // onto whichever page inherits the deleted number.
             DeleteStampPlacementRows(page.PageNumber);
+            annotations.annotations.RemoveAll(a => a.page == page.PageNumber);
             bEdited = true;
         }
         PageVM.DeleteSelectedPage();
@@ -1808,6 +1817,11 @@ public class mainViewModel : ViewModelBase
 
                 }
                 RunMergeIntoTempPdf(file);
+                if (IsFirstDrop)
+                {
+                    IsFirstDrop = false;
+                    FirstFileName = SourceFileName;
+                }
             }
             else
             {
@@ -1821,6 +1835,11 @@ public class mainViewModel : ViewModelBase
                     });
                     _ps++;
                     RunMergeIntoTempPdf(file);
+                    if (IsFirstDrop)
+                    {
+                        IsFirstDrop = false;
+                        FirstFileName = SourceFileName;
+                    }
                 }
                 else
                 {
@@ -2036,11 +2055,12 @@ public class mainViewModel : ViewModelBase
         }
         if (path != null)
         {
-            FavoriteDirectories.Remove(path);
+            // ComboBox は選択中の項目が消えると SelectedDirectory を空にするので、消す前に他を選ぶ
             if (SelectedDirectory == path)
             {
-                SelectedDirectory = FavoriteDirectories[0];
+                SelectedDirectory = FavoriteDirectories.FirstOrDefault(d => d != path);
             }
+            FavoriteDirectories.Remove(path);
         }
     }
     //---RelayCommand
