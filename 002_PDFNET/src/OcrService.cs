@@ -406,15 +406,15 @@ namespace PDFNET
                     {
                         cx = (1 - (lw.CenterY / SourceBase2));
                         cy = (lw.CenterX / SourceBase);
-                        widthFraction = (lw.Width / SourceBase2);
-                        heightFraction = (lw.Height / SourceBase);
+                        widthFraction = (lw.Height / SourceBase2);
+                        heightFraction = (lw.Width / SourceBase);
                     }
                     else
                     {
                         cx = (1 - (lw.CenterY / SourceBase));
                         cy = (lw.CenterX / SourceBase2);
-                        widthFraction = (lw.Width / SourceBase);
-                        heightFraction = (lw.Height / SourceBase2);
+                        widthFraction = (lw.Height / SourceBase);
+                        heightFraction = (lw.Width / SourceBase2);
                     }
 
                 }

@@ -66,8 +66,12 @@ namespace PDFNET
                 if (LastSelectedStamp?.Row != null && value != null)
                 {
                     // SelectedOption が変更されたら、DataRow の値も会わせて変更
+                    // The option is held back while both sizes are written, so the check they run
+                    // does not clear the seal just picked.
+                    _selectedOption = null;
                     StampHeight = (short)(value.Height * 2.5);  // 単位はpx。mm から px に変換
                     StampWidth = (short)(value.Width * 2.5);    // 単位はpx。mm から px に変換
+                    _selectedOption = value;
 
                     // 画面表示を即時更新したいなら、OnPropertyChanged でバインドを更新
                     OnPropertyChanged(nameof(StampHeight));
