@@ -166,25 +166,37 @@ namespace PDFNET
                 PreviewImage = null;
                 return;
             }
-            switch (SelectedKind)
+            try
             {
-                case BarcodeKind.QR:
-                    PreviewImage = GenerateQr(BarcodeText);
-                    break;
+                switch (SelectedKind)
+                {
+                    case BarcodeKind.QR:
+                        PreviewImage = GenerateQr(BarcodeText);
+                        break;
 
-                case BarcodeKind.JAN:
-                    // JAN is encoded as EAN-13.
-                    PreviewImage = GenerateBarCodemage(BarcodeText, ShowHumanReadable, BarcodeStandard.Type.Ean13);
-                    break;
+                    case BarcodeKind.JAN:
+                        // JAN is encoded as EAN-13.
+                        PreviewImage = GenerateBarCodemage(BarcodeText, ShowHumanReadable, BarcodeStandard.Type.Ean13);
+                        break;
 
-                case BarcodeKind.Code39:
-                    PreviewImage = GenerateBarCodemage(BarcodeText, ShowHumanReadable, BarcodeStandard.Type.Code39);
-                    break;
+                    case BarcodeKind.Code39:
+                        PreviewImage = GenerateBarCodemage(BarcodeText, ShowHumanReadable, BarcodeStandard.Type.Code39);
+                        break;
 
-                default:
-                    // Code128, and any kind not listed above.
-                    PreviewImage = GenerateBarCodemage(BarcodeText, ShowHumanReadable);
-                    break;
+                    default:
+                        // Code128, and any kind not listed above.
+                        PreviewImage = GenerateBarCodemage(BarcodeText, ShowHumanReadable);
+                        break;
+                }
+            }
+            catch (ArgumentException ex)
+            {
+                // Text the symbology can't encode (e.g. a JAN that isn't 12 or 13 digits) gives no preview.
+                PreviewImage = null;
+                if (string.IsNullOrEmpty(WarningMessage))
+                {
+                    WarningMessage = ex.Message;
+                }
             }
         }
         ImageSource GenerateQr(string text)
@@ -194,7 +206,7 @@ namespace PDFNET
             var data = gen.CreateQrCode(text, QRCodeGenerator.ECCLevel.Q);
 
             // 10 pixels per QR module.
-            var bmp = new QRCode(data).GetGraphic(10);
+            using var bmp = new QRCode(data).GetGraphic(10);
 
             using var ms = new MemoryStream();
             bmp.Save(ms, ImageFormat.Png);
@@ -214,7 +226,7 @@ namespace PDFNET
             //バーコードを図示
             var barcode = new BarcodeStandard.Barcode() { IncludeLabel = showText };
             // Fixed 300x120 pixel image.
-            SKImage barcodeImg = barcode.Encode(barcodeType, text, SKColors.Black, SKColors.White, 300, 120);
+            using SKImage barcodeImg = barcode.Encode(barcodeType, text, SKColors.Black, SKColors.White, 300, 120);
 
             //ビットマップの射出
             using var memoryStream = new MemoryStream();

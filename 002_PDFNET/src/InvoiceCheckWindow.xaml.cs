@@ -23,8 +23,8 @@ namespace PDFNET
         {
             string number = textboxInvoice.Text.Trim();
 
-            var client = new HttpClient();
-            var content = new MultipartFormDataContent();
+            using var client = new HttpClient();
+            using var content = new MultipartFormDataContent();
             // 認証
             string id = "";
             string pcname = System.Environment.MachineName;
@@ -49,11 +49,17 @@ namespace PDFNET
             content.Add(new StringContent(number), "invoice");
 
             var url = "https://invoice-check.example/api/invoice.php";
-
-            // テスト用
-            url = "https://invoice-check.example/api/invoice_mock.php";
-            var response = await client.PostAsync(url, content);
-            var jsonResult = await response.Content.ReadAsStringAsync();
+            string jsonResult;
+            try
+            {
+                using var response = await client.PostAsync(url, content);
+                jsonResult = await response.Content.ReadAsStringAsync();
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+            {
+                MessageBox.Show($"照合エラー\n{ex.Message}");
+                return;
+            }
 
             // The raw body is tested before parsing, so an error reply is shown exactly as
             // received.
@@ -63,8 +69,15 @@ namespace PDFNET
                 return;
             }
 
-            // JSON fields are matched to InvoiceResult properties by name.
-            var result = JsonConvert.DeserializeObject<InvoiceResult>(jsonResult);
+            // JSON fields are matched to InvoiceResult properties by name; a reply that isn't JSON is
+            // shown as an error too.
+            InvoiceResult result = null;
+            try { result = JsonConvert.DeserializeObject<InvoiceResult>(jsonResult); } catch (JsonException) { }
+            if (result == null)
+            {
+                MessageBox.Show($"照合エラー\n{jsonResult}");
+                return;
+            }
 
             textboxName.Text = result.name;
             textboxAddress.Text = result.address;

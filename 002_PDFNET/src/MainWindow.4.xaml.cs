@@ -213,14 +213,13 @@ namespace PDFNET
 
                                 // When several texts are placed at once, each gets a unique field
                                 // name "base_N", one past the largest N in use. With "name_1" and
-                                // "name_3" present the next is "name_4". A name with more than one
-                                // underscore, or with a non-numeric suffix, counts as 0.
+                                // "name_3" present the next is "name_4". A name with a non-numeric
+                                // suffix counts as 0.
                                 if (floatingStampTexts.Count != 1)
                                 {
                                     int maxSuffix = vm.dataSet1.DataTableTextPlacement.AsEnumerable().Select(r => r.Field<string>("FieldName")).Where(name => name != null && name.StartsWith(baseName + "_")).Select(name =>
                                     {
-                                        var parts = name.Split('_');
-                                        return parts.Length == 2 && int.TryParse(parts[1], out int num) ? num : 0;
+                                        return int.TryParse(name.Substring(baseName.Length + 1), out int num) ? num : 0;
                                     }).DefaultIfEmpty(0).Max();
 
                                     fieldName = $"{baseName}_{maxSuffix + 1}";
@@ -487,13 +486,15 @@ namespace PDFNET
 
                 item.Click += (s, e) =>
                 {
-                    if (row != null)
+                    // A line with no row in the table has no cap to change.
+                    if (row == null)
                     {
-                        // The row is logged to undo before the cap is changed, so one undo brings
-                        // back the previous URL.
-                        string JsonString = JsonConvert.SerializeObject(row.ItemArray);
-                        viewModel.undoIndex = viewModel.Add2logRow("EditLine", "DataTableRectPlacement", row.ID, null, JsonString);
+                        return;
                     }
+                    // The row is logged to undo before the cap is changed, so one undo brings
+                    // back the previous URL.
+                    string JsonString = JsonConvert.SerializeObject(row.ItemArray);
+                    viewModel.undoIndex = viewModel.Add2logRow("EditLine", "DataTableRectPlacement", row.ID, null, JsonString);
 
                     var newCap = (LineCap)((MenuItem)s).Tag;
                     if (isStatThumb)

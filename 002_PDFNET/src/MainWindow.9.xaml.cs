@@ -536,10 +536,10 @@ namespace PDFNET {
             _contextClickPoint = null;
         }
 
-        private void button_invoiceCheck_Click(object sender, RoutedEventArgs e) {
+        private async void button_invoiceCheck_Click(object sender, RoutedEventArgs e) {
             // Fills ocrInvoiceNumber for the current page so the dialog opens pre-filled; the user
             // can change it before confirming.
-            readInvoiceNumber(viewModel.PageVM.SelectedPage.PageNumber);
+            await readInvoiceNumber(viewModel.PageVM.SelectedPage.PageNumber);
 
             InvoiceCheckWindow dialog = new InvoiceCheckWindow();
             dialog.textboxInvoice.Text = ocrInvoiceNumber;
@@ -603,7 +603,7 @@ namespace PDFNET {
                 in_row.Width = 250;
                 in_row.Height = 20;
                 in_row.Rotation = 0;
-                in_row.zindex = 0;
+                in_row.zindex = zindex;
                 viewModel.dataSet1.DataTableTextPlacement.Rows.Add(in_row);
 
                 RedrawStampForCurrentPage(id);

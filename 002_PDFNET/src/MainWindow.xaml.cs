@@ -200,6 +200,10 @@ namespace PDFNET
                         {
                             pageNumber = 1;
                         }
+                        else if (pageNumber > viewModel.PageVM.PdfPages.Count)
+                        {
+                            pageNumber = viewModel.PageVM.PdfPages.Count;
+                        }
                     }
                     else
                     {
@@ -207,9 +211,8 @@ namespace PDFNET
                     }
 
                     // Runs only when the list has no selected page: the user is asked for a page
-                    // number, and anything that is not an integer or is below 1 becomes 1. There
-                    // is no upper bound, so a number past the page count fails at the index on the
-                    // next line.
+                    // number, and anything that is not an integer or is below 1 becomes 1; a number
+                    // past the page count becomes the last page.
                     PageRawInfo page = viewModel.PageVM.RunWorkerPage(viewModel.tempPdfPath_d, "", pageNumber);
                     // The list is indexed from 0 while page numbers start at 1, so page N goes
                     // into slot N-1.
@@ -320,10 +323,9 @@ namespace PDFNET
         }
 
         /// <summary>
-        /// async void: the caller cannot await this. When it returns, ocrInvoiceNumber may still
-        /// hold the previous page's value.
+        /// Sets ocrInvoiceNumber from the page's text; the caller awaits it before reading the value.
         /// </summary>
-        private async void readInvoiceNumber(int pageNumber)
+        private async Task readInvoiceNumber(int pageNumber)
         {
             try
             {
@@ -339,14 +341,14 @@ namespace PDFNET
                 else
                 {
                     // null means "page read, no number found". This is different from the initial
-                    // empty string, which means "not read yet". Any exception leaves the old value
-                    // as it is.
+                    // empty string, which means "not read yet", as after an exception.
                     ocrInvoiceNumber = null;
                 }
 
             }
             catch (Exception ex)
             {
+                ocrInvoiceNumber = "";
             }
         }
 

@@ -80,8 +80,10 @@ namespace PDFNET
                     _selectedPageIndex = value;
                     OnPropertyChanged(nameof(SelectedPageIndex));                // 値変更時に通知
                     CurrentPage = SelectedPageIndex + 1;
-                    // Handlers get the 1-based page number, so selecting index 0 reports page 1.
-                    PageSelectionChanged?.Invoke(CurrentPage.Value);
+                    // Handlers get the 1-based page number, so selecting index 0 reports page 1;
+                    // clearing the selection reports nothing.
+                    if (CurrentPage.HasValue)
+                        PageSelectionChanged?.Invoke(CurrentPage.Value);
                 }
             }
         }
@@ -254,7 +256,7 @@ namespace PDFNET
             try
             {
                 // 1) まず枚数だけを取得
-                int pageCount = RunWorkerInit(inputPdf, password);
+                int pageCount = RunWorkerInit(inputPdf, ref password);
                 // Zero covers every failure in RunWorkerInit, including a cancelled password, so
                 // the caller gets an empty collection.
                 if (pageCount <= 0)
@@ -296,7 +298,8 @@ namespace PDFNET
         // 戻り値:
         //   成功時: 総ページ数
         //   失敗時: 0
-        public int RunWorkerInit(string inputPdf, string password = "")
+        //   password に入力されたパスワードを返す
+        public int RunWorkerInit(string inputPdf, ref string password)
         {
             try
             {
@@ -314,7 +317,11 @@ namespace PDFNET
 
                 using (var proc = Process.Start(psi))
                 {
-                    proc!.WaitForExit();
+                    // Standard error is read to its end (standard output drained beside it) while
+                    // the worker runs, so it cannot stall on a full pipe before it exits.
+                    _ = proc!.StandardOutput.ReadToEndAsync();
+                    string err = proc.StandardError.ReadToEnd();
+                    proc.WaitForExit();
 
                     // Exit code 0 means the worker wrote the page count to jsonPath. Exit code 3
                     // means the PDF needs a password.
@@ -334,10 +341,11 @@ namespace PDFNET
                             "");
                         if (!string.IsNullOrEmpty(inputPassword))
                         {
-                            // Retries with the password the user typed. Prompting repeats until
-                            // the worker succeeds, the user enters nothing, or some other exit
-                            // code comes back.
-                            return RunWorkerInit(inputPdf, inputPassword);
+                            // Retries with the password the user typed, which goes back to the
+                            // caller for the pages. Prompting repeats until the worker succeeds,
+                            // the user enters nothing, or some other exit code comes back.
+                            password = inputPassword;
+                            return RunWorkerInit(inputPdf, ref password);
                         }
                         // An empty or cancelled password box counts as failure, so the caller gets
                         // 0 and loads no pages.
@@ -345,9 +353,7 @@ namespace PDFNET
                     }
                     else
                     {
-                        // Standard error is read only after the process exits. It is only used to
-                        // build the message shown to the user.
-                        string err = proc.StandardError.ReadToEnd();
+                        // Standard error is only used to build the message shown to the user.
                         MessageBox.Show("PDFNETWorker failed:\n" + err);
                         return 0;
                     }
@@ -379,7 +385,11 @@ namespace PDFNET
 
                 using (var proc = Process.Start(psi))
                 {
-                    proc!.WaitForExit();
+                    // Standard error is read to its end (standard output drained beside it) while
+                    // the worker runs, so it cannot stall on a full pipe before it exits.
+                    _ = proc!.StandardOutput.ReadToEndAsync();
+                    string err = proc.StandardError.ReadToEnd();
+                    proc.WaitForExit();
 
                     // Success needs both a zero exit code and the JSON file. A zero exit without
                     // the file falls through to the error branch.
@@ -403,7 +413,6 @@ namespace PDFNET
                     }
                     else
                     {
-                        var err = proc.StandardError.ReadToEnd();
                         MessageBox.Show("PDFNETWorker failed:\n" + err);
                         // Failed pages come back as entries with Error set, never as null, so the
                         // load loop always fills every slot.

@@ -996,7 +996,9 @@ public class mainViewModel : ViewModelBase
             CreateNoWindow = true
         };
 
-        var proc = Process.Start(psi);
+        using var proc = Process.Start(psi);
+        // Standard error is read while the worker runs, so it cannot stall on a full pipe.
+        string err = proc.StandardError.ReadToEnd();
         proc.WaitForExit();
         // Pages produced by the 2-in-1 merge are appended, and the scratch output is removed once
         // merged.
@@ -1009,7 +1011,6 @@ public class mainViewModel : ViewModelBase
         loadingWindow.Close();
         if (proc.ExitCode != 0)
         {
-            string err = proc.StandardError.ReadToEnd();
             MessageBox.Show("PDFNETWorker failed: " + err);
             return false;
         }
@@ -1055,11 +1056,12 @@ public class mainViewModel : ViewModelBase
             CreateNoWindow = true
         };
 
-        var proc2 = Process.Start(psi);
+        using var proc2 = Process.Start(psi);
+        // Standard error is read while the worker runs, so it cannot stall on a full pipe.
+        string err = proc2.StandardError.ReadToEnd();
         proc2.WaitForExit();
         if (proc2.ExitCode != 0)
         {
-            string err = proc2.StandardError.ReadToEnd();
             MessageBox.Show("PDFNETWorker failed: " + err);
             return false;
         }
@@ -1077,11 +1079,12 @@ public class mainViewModel : ViewModelBase
             CreateNoWindow = true
         };
 
-        var proc2 = Process.Start(psi);
+        using var proc2 = Process.Start(psi);
+        // Standard error is read while the worker runs, so it cannot stall on a full pipe.
+        string err = proc2.StandardError.ReadToEnd();
         proc2.WaitForExit();
         if (proc2.ExitCode != 0)
         {
-            string err = proc2.StandardError.ReadToEnd();
             MessageBox.Show("PDFNETWorker failed: " + err);
             return false;
         }
@@ -1102,10 +1105,11 @@ public class mainViewModel : ViewModelBase
             RedirectStandardError = true
         };
         using var p = Process.Start(psi);
+        // Standard error is read while the worker runs, so it cannot stall on a full pipe.
+        var err = p.StandardError.ReadToEnd();
         p.WaitForExit();
         if (p.ExitCode != 0)
         {
-            var err = p.StandardError.ReadToEnd();
             System.Windows.MessageBox.Show("PDFNETWorker failed: " + err);
             return false;
         }
@@ -1236,11 +1240,14 @@ public class mainViewModel : ViewModelBase
             };
 
             using var proc = Process.Start(psi);
+            // Standard error is read (standard output drained beside it) while the worker runs, so
+            // it cannot stall on a full pipe.
+            _ = proc.StandardOutput.ReadToEndAsync();
+            string err = proc.StandardError.ReadToEnd();
             proc.WaitForExit();
 
             if (proc.ExitCode != 0)
             {
-                string err = proc.StandardError.ReadToEnd();
                 MessageBox.Show("PDFNETWorker failed:\n" + err);
                 return false;
             }
@@ -1294,6 +1301,10 @@ public class mainViewModel : ViewModelBase
             };
 
             using var proc = Process.Start(psi);
+            // Both redirected streams are read while the worker runs, so it cannot stall on a full
+            // pipe.
+            _ = proc.StandardOutput.ReadToEndAsync();
+            var errorText = proc.StandardError.ReadToEndAsync();
             // The stamp worker gets at most 30 seconds (30000 ms) and is killed after that, so a
             // hung worker cannot block saving indefinitely.
             if (!proc.WaitForExit(30000))
@@ -1305,7 +1316,7 @@ public class mainViewModel : ViewModelBase
 
             if (proc.ExitCode != 0)
             {
-                string err = proc.StandardError.ReadToEnd();
+                string err = errorText.Result;
                 MessageBox.Show("PDFNETWorker failed:\n" + err);
                 return false;
             }
@@ -1963,6 +1974,10 @@ public class mainViewModel : ViewModelBase
             };
 
             using var proc = Process.Start(psi);
+            // Standard error is read (standard output drained beside it) while the worker runs, so
+            // it cannot stall on a full pipe.
+            _ = proc.StandardOutput.ReadToEndAsync();
+            string err = proc.StandardError.ReadToEnd();
             proc.WaitForExit();
 
             // Exit code 3 is treated as a password request only when no password was given. The
@@ -1983,7 +1998,6 @@ public class mainViewModel : ViewModelBase
 
             if (proc.ExitCode != 0)
             {
-                string err = proc.StandardError.ReadToEnd();
                 MessageBox.Show("Merge failed:\n" + err);
                 return false;
             }
