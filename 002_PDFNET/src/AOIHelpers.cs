@@ -113,9 +113,11 @@ namespace PDFNET
                 Height = Math.Abs(y4 - y1);
             }
 
-            // Center is offset from the first corner, not from the box minimum.
-            CenterX = X + Width / 2;
-            CenterY = Y + Height / 2;
+            // Center is offset from the first corner, not from the box minimum, along the axis
+            // each side was measured on.
+            bool quarterTurn = angle == 90 || angle == 270;
+            CenterX = X + (quarterTurn ? Height : Width) / 2;
+            CenterY = Y + (quarterTurn ? Width : Height) / 2;
         }
     }
 }

@@ -133,11 +133,12 @@ namespace PDFNET
             double newOpacity = 0;
             if (double.TryParse(textBox.Text, out newOpacity))
             {
-                // Writing the clamped text back re-enters this handler once. For example, "150"
-                // raises 100, the text becomes "100", and 100 is raised again.
-                newOpacity = Math.Clamp(newOpacity, 0, 100);
-                OpacityChanged?.Invoke(newOpacity);
-                OpacityBox.Text = newOpacity.ToString();
+                // Writing a clamped value back re-enters this handler once. For example, "150"
+                // raises 100, the text becomes "100", and 100 is raised again. Text in range,
+                // such as "0.", is left as typed.
+                double clamped = Math.Clamp(newOpacity, 0, 100);
+                OpacityChanged?.Invoke(clamped);
+                if (clamped != newOpacity) OpacityBox.Text = clamped.ToString();
             }
         }
         private void StrokeThicknessBox_TextChanged(object sender, TextChangedEventArgs e)

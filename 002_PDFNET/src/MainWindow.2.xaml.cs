@@ -691,13 +691,9 @@ namespace PDFNET
 
             if (_stampEditor != null) HandleStampDoubleClick(fe);
 
+            // AddToSelection has already given the element its one selection adorner (a line's
+            // marks the line itself); lines get end and centre thumbs below.
             var layer = AdornerLayer.GetAdornerLayer(fe);
-
-            // Lines get end and centre thumbs instead of a selection box.
-            if (!(fe is Line))
-            {
-                layer?.Add(new SelectionAdorner(fe));
-            }
 
             // resize adorner
             if (ResizeProperties.GetIsResizable(fe))

@@ -605,12 +605,12 @@ namespace PDFNET
 
             // 自分自身のみ「選択」にする
             MenuItem callerMenu = (MenuItem)sender;
+            callerMenu.IsChecked = true;
 
             //フォントサイズを変更する
             double fontsize = 16;
             // The font size is taken from the menu header text; a header that is not a number
-            // changes nothing. Every item is unchecked, and the clicked one is not re-checked
-            // here.
+            // changes nothing.
             if (double.TryParse(callerMenu.Header.ToString(), out fontsize))
             {
                 ChangeFontSize(fontsize);

@@ -55,10 +55,9 @@ namespace PDFNET
                 if (deg > -45 && deg <= 45)
                     return TextOrientation.Upright;
 
-                // An edge at +45..+135 degrees is reported as UpsideDown, as is everything past
-                // ±135; RotatedRight is never returned.
+                // An edge at +45..+135 degrees is RotatedRight; everything past ±135 is UpsideDown.
                 if (deg > 45 && deg <= 135)
-                    return TextOrientation.UpsideDown;
+                    return TextOrientation.RotatedRight;
 
                 if (deg <= -45 && deg > -135)
                     return TextOrientation.RotatedLeft;

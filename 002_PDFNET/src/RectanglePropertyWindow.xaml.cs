@@ -165,12 +165,12 @@ namespace PDFNET
             var textbox = (TextBox)sender;
             if (double.TryParse(textbox.Text, out double value))
             {
-                // The clamped text is written back, so an out-of-range entry like 150 shows as
+                // A clamped value is written back, so an out-of-range entry like 150 shows as
                 // 100. The reassignment re-fires this handler once with a value that is already
-                // within range.
+                // within range. Text in range, such as "0.", is left as typed.
                 double a = Math.Clamp(value, 0, 100);
                 RectOpacity?.Invoke(a);
-                OpacityBox.Text = a.ToString();
+                if (a != value) OpacityBox.Text = a.ToString();
             }
         }
 

@@ -717,11 +717,11 @@ namespace PDFNET
         {
             if (Clipboard.ContainsImage()) // ビットマップ形式の場合
             {
-                var image = Clipboard.GetImage();
+                // Converted to Bgra32 first (a 24-bit clipboard image too), so the pixels and the
+                // stride fit the target, e.g. 32 bpp at width 100 gives a stride of 400.
+                var image = new FormatConvertedBitmap(Clipboard.GetImage(), PixelFormats.Bgra32, null, 0);
                 int width = image.PixelWidth;
                 int height = image.PixelHeight;
-                // Assumes whole bytes per pixel and that the clipboard pixels are already laid out
-                // as Bgra32, e.g. 32 bpp at width 100 gives a stride of 400.
                 int stride = width * (image.Format.BitsPerPixel / 8);
 
                 byte[] pixels = new byte[height * stride];

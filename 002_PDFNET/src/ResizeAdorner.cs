@@ -167,7 +167,8 @@ namespace PDFNET
                 // Ratio from the size before this delta, e.g. 200x100 gives 2.
                 double imgScale = originalWidth / originalHeight;
 
-                if (System.Windows.Input.Keyboard.IsKeyDown(Key.LeftShift) || System.Windows.Input.Keyboard.IsKeyDown(Key.RightShift))
+                bool keepRatio = System.Windows.Input.Keyboard.IsKeyDown(Key.LeftShift) || System.Windows.Input.Keyboard.IsKeyDown(Key.RightShift);
+                if (keepRatio)
                 {
                     if (isHorizontalDominant == null)
                     {
@@ -190,16 +191,16 @@ namespace PDFNET
                         newWidth = newHeight * imgScale;
                     }
                 }
-                // 最小サイズ制限（マイナスや 0 を防ぐ）
+                // 最小サイズ制限（マイナスや 0 を防ぐ）。比率は Shift 中だけ保つ
                 if (newWidth < 1)
                 {
                     newWidth = 1;
-                    newHeight = newWidth / imgScale;
+                    if (keepRatio) newHeight = newWidth / imgScale;
                 }
-                else if (newHeight < 1)
+                if (newHeight < 1)
                 {
                     newHeight = 1;
-                    newWidth = newHeight * imgScale;
+                    if (keepRatio) newWidth = newHeight * imgScale;
                 }
 
                 element.Width = newWidth;

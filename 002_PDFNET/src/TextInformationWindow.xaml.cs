@@ -75,11 +75,14 @@ namespace PDFNET
             //3) 透かし情報をフォーマットして表示
             BuildMarkingInformation(page.WatermarkBlock.DecodedHeader);
 
-            // 3) 不一致判定（改行無視済み差分の中で実質的なズレのみ）
-            var meaningfulDiffs = diffFlowOrig
+            // 3) 不一致判定（改行無視済み差分の中で実質的なズレのみ）。位置は両側とも Clean 後の文字で数え、
+            // 片側にしかない末尾の文字も不一致に数える
+            string cleanOrig = Clean(originalBody);
+            string cleanDecode = Clean(decodedBody);
+            var meaningfulDiffs = diffSet
                 .Where(i =>
-                    (i < originalBody.Length && !char.IsWhiteSpace(originalBody[i]) && !char.IsControl(originalBody[i])) ||
-                    (i < decodedBody.Length && !char.IsWhiteSpace(decodedBody[i]) && !char.IsControl(decodedBody[i]))
+                    (i < cleanOrig.Length && !char.IsWhiteSpace(cleanOrig[i]) && !char.IsControl(cleanOrig[i])) ||
+                    (i < cleanDecode.Length && !char.IsWhiteSpace(cleanDecode[i]) && !char.IsControl(cleanDecode[i]))
                 )
                 .OrderBy(i => i)
                 .ToList();
@@ -89,12 +92,12 @@ namespace PDFNET
                 StatusTextBlock.Text = $"不一致があります（{meaningfulDiffs.Count} 箇所）\r\n";
                 StatusTextBlock.Foreground = Brushes.Red;
 
-                // 全 diff 箇所をリスト表示（改行までは無視していない）
-                var diffList = diffFlowOrig.Select(i => new
+                // 全 diff 箇所をリスト表示（位置は改行・空白を除いて数える）
+                var diffList = diffSet.OrderBy(i => i).Select(i => new
                 {
                     Index = i,
-                    Original = (i < originalBody.Length) ? originalBody[i].ToString() : "",
-                    Decoded = (i < decodedBody.Length) ? decodedBody[i].ToString() : ""
+                    Original = (i < cleanOrig.Length) ? cleanOrig[i].ToString() : "",
+                    Decoded = (i < cleanDecode.Length) ? cleanDecode[i].ToString() : ""
                 }).ToList();
 
                 var sb = new StringBuilder();

@@ -172,9 +172,10 @@ namespace PDFNET
                         dict[baseName] = new TreeItem()
                         {
                             Name = baseName,
-                            FullPath = node.FullPath,
+                            FullPath = file.FullName,
                             HasPdfNet = true,
                             PdfNetPath = file.FullName,
+                            LastWriteTime = file.LastWriteTime,
                             IsLoaded = true // ✅ 文件项默认已加载
                         };
                     }
@@ -237,6 +238,12 @@ namespace PDFNET
                                 child.AllChildren = new ObservableCollection<TreeItem>(sortedChildren);
                                 child.IsLoaded = true;
                                 // 应用父级过滤
+                                child.ApplyFilter("");
+                            }
+                            catch
+                            {
+                                // A folder that can't be listed (e.g. access denied) is shown empty.
+                                child.AllChildren = new ObservableCollection<TreeItem>();
                                 child.ApplyFilter("");
                             }
                             finally
@@ -323,6 +330,12 @@ namespace PDFNET
                             child.AllChildren = new ObservableCollection<TreeItem>(sortedChildren);
                             child.IsLoaded = true;
                             // 应用父级过滤
+                            child.ApplyFilter("");
+                        }
+                        catch
+                        {
+                            // A folder that can't be listed (e.g. access denied) is shown empty.
+                            child.AllChildren = new ObservableCollection<TreeItem>();
                             child.ApplyFilter("");
                         }
                         finally
@@ -430,7 +443,9 @@ namespace PDFNET
                             child = new TreeItem()
                             {
                                 Name = part,
-                                FullPath = zipPath + "|" + entry.FullName
+                                // The path up to this part, so a folder made for a file's entry
+                                // points at the folder.
+                                FullPath = (current == root ? zipPath + "|" : current.FullPath + "/") + part
                             };
                             child.LastWriteTime = entry.LastWriteTime.LocalDateTime;
                             current.AllChildren.Add(child);

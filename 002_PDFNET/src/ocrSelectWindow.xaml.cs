@@ -311,8 +311,8 @@ namespace PDFNET
             img = new Image
             {
                 Source = rotated,
-                Width = canvas.Width * rotated.Width / max,
-                Height = canvas.Height * rotated.Height / max
+                Width = canvas.Width * rotated.PixelWidth / max,
+                Height = canvas.Height * rotated.PixelHeight / max
             };
 
             Canvas.SetLeft(img, 0);

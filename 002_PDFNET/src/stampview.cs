@@ -146,9 +146,8 @@ public partial class StampPropertyWindow : Window
     public void SetInitialValues(double left, double top, double width, double height, string url)
     {
         _isExternalUpdate = true; 
-        // A height of 0 makes this ratio Infinity or NaN, and the locked-ratio math then produces
-        // non-numeric sizes.
-        _aspectRatio = width / height;
+        // A height of 0 keeps the previous ratio, as the lock does.
+        if (height != 0) _aspectRatio = width / height;
         this.LeftBox.Text = left.ToString();
         this.TopBox.Text = top.ToString();
         this.WidthBox.Text = width.ToString();
