@@ -6,7 +6,7 @@ public class AcroFormWorker
 {
 	public object ExtractAcroForm(string pdfPath)
 	{
-		var reader = new PdfReader(pdfPath);
+		using var reader = new PdfReader(pdfPath);
 		return ExtractAcroForm(reader);
 	}
 
@@ -150,7 +150,7 @@ public class AcroFormWorker
 						if (tokens[i].StartsWith("/"))
 							daFont = tokens[i].Substring(1);
 						if (tokens[i] == "Tf" && i >= 1)
-							float.TryParse(tokens[i - 1], out daSize);
+							float.TryParse(tokens[i - 1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out daSize);
 						if (tokens[i] == "g" && i >= 1)
 							daColor = tokens[i - 1];
 						else if (tokens[i] == "rg" && i >= 3)
