@@ -10,8 +10,8 @@ using SkiaSharp;
 namespace PDFNET
 {
 	/// <summary>
-	/// pdf2png-init, pdf2png-page and makeblankpage (worker.md §3.1-3.3): page count, page PNGs at 150 DPI in
-	/// the unrotated page box (§5), and blank pages appended to edit_temp_d.pdf.
+	/// pdf2png-init, pdf2png-page and makeblankpage: page count, page PNGs at 150 DPI in the unrotated page
+	/// box, and blank pages appended to edit_temp_d.pdf.
 	/// </summary>
 	public static class PageCommands
 	{
