@@ -36,14 +36,12 @@ public class AcroFormWorker
 
 			// Loops over widget positions, so a field shown in several places yields several
 			// entries.
-			for (int page = 0; page < positions.Length / 5; page++)
+			for (int widgetIndex = 0; widgetIndex < positions.Length / 5; widgetIndex++)
 			{
 				var item = form.GetFieldItem(name);
 
-				// The loop index is the widget index, not a page number; the page comes from
-				// positions[page * 5].
-				var field = item.GetMerged(page);
-				var value = item.GetValue(page);
+				var field = item.GetMerged(widgetIndex);
+				var value = item.GetValue(widgetIndex);
 
 				// Field flags (Ff): value > mergedDict
 				int ff = value.GetAsNumber(PdfName.Ff)?.IntValue
@@ -59,7 +57,7 @@ public class AcroFormWorker
 					?? field.GetAsString(PdfName.Da)?.ToString();
 
 				// Field flags from widget dictionary
-				PdfDictionary widget = item.GetWidget(page);
+				PdfDictionary widget = item.GetWidget(widgetIndex);
 				int flags = widget.GetAsNumber(PdfName.F)?.IntValue ?? 0;
 
 				// Field label: value > mergedDict
@@ -96,7 +94,7 @@ public class AcroFormWorker
 					if (string.IsNullOrEmpty(fieldvalue))
 					{
 						// Repeats the merged-dictionary lookup of the first attempt.
-						fieldvalue = item.GetMerged(page).GetAsString(PdfName.Tu)?.ToUnicodeString();
+						fieldvalue = item.GetMerged(widgetIndex).GetAsString(PdfName.Tu)?.ToUnicodeString();
 					}
 
 					if (string.IsNullOrEmpty(fieldvalue))
@@ -158,12 +156,12 @@ public class AcroFormWorker
 					}
 				}
 
-				var rect = new Rectangle(positions[page * 5 + 1], positions[page * 5 + 2], positions[page * 5 + 3], positions[page * 5 + 4]);
+				var rect = new Rectangle(positions[widgetIndex * 5 + 1], positions[widgetIndex * 5 + 2], positions[widgetIndex * 5 + 3], positions[widgetIndex * 5 + 4]);
 				formResult.Add(new
 				{
 					Name = name,
 					Type = type,
-					Page = (int)positions[page * 5],
+					Page = (int)positions[widgetIndex * 5],
 					Rect = new
 					{
 						X1 = rect.Left,
