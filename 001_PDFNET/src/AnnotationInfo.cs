@@ -117,7 +117,7 @@ public class AnnotationInfo
 	{
 		for (int i = 1; i <= reader.NumberOfPages; i++)
 		{
-			var refObj = (PdfIndirectReference)reader.GetPageOrigRef(i);
+			var refObj = reader.GetPageOrigRef(i);
 			if (refObj.Number == pageRef.Number)
 				return i;
 		}

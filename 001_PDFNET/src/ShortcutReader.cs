@@ -19,8 +19,6 @@ public static class ShortcutReader
 		// Get target path
 		var sb = new StringBuilder(260);
 		link.GetPath(sb, sb.Capacity, IntPtr.Zero, 0);
-		string targetPath = sb.ToString();
-
-		return targetPath;
+		return sb.ToString();
 	}
 }
