@@ -138,8 +138,8 @@ namespace PDFNET
                 double newHeight = element.ActualHeight;
                 // Sizes are stored as fractions of the displayed page, e.g. 150 wide on a 600 wide
                 // page gives 0.25.
-                double imgScale = (double)newWidth / imagePage.ActualWidth;
-                double imgScaleV = (double)newHeight / imagePage.ActualHeight;
+                double imgScale = newWidth / imagePage.ActualWidth;
+                double imgScaleV = newHeight / imagePage.ActualHeight;
                 // Throws when the element has no Tag, unlike DragStarted which tolerates it.
                 string id = element.Tag.ToString();
                 vm.UpdateSize_PlacementTable(id, imgScale, imgScaleV);
