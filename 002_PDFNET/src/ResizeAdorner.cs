@@ -54,7 +54,7 @@ namespace PDFNET
             };
 
             //ThumbのデータテンプレートをXAMLで作るのはめんどくさいのでハードにやる！
-            ControlTemplate tmp = new ControlTemplate(typeof(Thumb));
+            ControlTemplate template = new ControlTemplate(typeof(Thumb));
             // The template grid is 32x32 with a white background, but ArrangeOverride gives the
             // Thumb only HANDLE_SIZE, so the visible and clickable area is HANDLE_SIZE square.
             FrameworkElementFactory grid = new FrameworkElementFactory(typeof(Grid));
@@ -80,9 +80,9 @@ namespace PDFNET
             grid.AppendChild(path);
 
             //テンプレートにグリッドを追加する
-            tmp.VisualTree = grid;
+            template.VisualTree = grid;
 
-            bottomRight.Template = tmp;
+            bottomRight.Template = template;
             bottomRight.Cursor = Cursors.SizeAll;
             bottomRight.IsHitTestVisible = true;
 
@@ -123,8 +123,8 @@ namespace PDFNET
             // values; nothing is logged for an untagged element or an ID with no row.
             if (!String.IsNullOrEmpty(id) && dr != null)
             {
-                string jsonStr_redo = JsonConvert.SerializeObject(dr.ItemArray);
-                vm.undoIndex = vm.Add2logRow(functionName, tableName, id, null, jsonStr_redo);
+                string jsonStr_undo = JsonConvert.SerializeObject(dr.ItemArray);
+                vm.undoIndex = vm.Add2logRow(functionName, tableName, id, null, jsonStr_undo);
             }
         }
 
@@ -165,7 +165,7 @@ namespace PDFNET
                 double newWidth = originalWidth + e.HorizontalChange;
                 double newHeight = originalHeight + e.VerticalChange;
                 // Ratio from the size before this delta, e.g. 200x100 gives 2.
-                double imgScale = originalWidth / originalHeight;
+                double aspectRatio = originalWidth / originalHeight;
 
                 bool keepRatio = System.Windows.Input.Keyboard.IsKeyDown(Key.LeftShift) || System.Windows.Input.Keyboard.IsKeyDown(Key.RightShift);
                 if (keepRatio)
@@ -176,31 +176,31 @@ namespace PDFNET
                         var hor = Math.Abs(e.HorizontalChange);
                         // Vertical movement is scaled by the ratio so both axes compare in width
                         // units: on a 2:1 element, 10 down counts as 20 across.
-                        var ver = Math.Abs(e.VerticalChange * imgScale);
+                        var ver = Math.Abs(e.VerticalChange * aspectRatio);
                         isHorizontalDominant = hor >= ver;
                     }
 
                     if (isHorizontalDominant == true)
                     {
                         // 横方向に強い → 横サイズを基準に高さを調整
-                        newHeight = newWidth / imgScale;
+                        newHeight = newWidth / aspectRatio;
                     }
                     else
                     {
                         // 縦方向に強い → 高さを基準に横幅を調整
-                        newWidth = newHeight * imgScale;
+                        newWidth = newHeight * aspectRatio;
                     }
                 }
                 // 最小サイズ制限（マイナスや 0 を防ぐ）。比率は Shift 中だけ保つ
                 if (newWidth < 1)
                 {
                     newWidth = 1;
-                    if (keepRatio) newHeight = newWidth / imgScale;
+                    if (keepRatio) newHeight = newWidth / aspectRatio;
                 }
                 if (newHeight < 1)
                 {
                     newHeight = 1;
-                    if (keepRatio) newWidth = newHeight * imgScale;
+                    if (keepRatio) newWidth = newHeight * aspectRatio;
                 }
 
                 element.Width = newWidth;
