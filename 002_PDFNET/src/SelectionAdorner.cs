@@ -59,7 +59,6 @@ namespace PDFNET
 			else if (element is Path path)
 			{
 				Rect bounds = path.Data.Bounds;
-				var parent = VisualTreeHelper.GetParent(this);
 				// Path.Data bounds are in the path's own coordinates; they are transformed into
 				// the adorned element's space before drawing.
 				Rect transformedBounds = path.TransformToAncestor(AdornedElement).TransformBounds(bounds);
