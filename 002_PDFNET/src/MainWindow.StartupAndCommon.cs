@@ -187,7 +187,7 @@ namespace PDFNET
             PopupMenuAddPage.IsOpen = false;
             try
             {
-                viewModel.MakeBrankPage(((Button)sender).Content.ToString()!);
+                viewModel.MakeBlankPage(((Button)sender).Content.ToString()!);
             }
             catch (Exception ex)
             {

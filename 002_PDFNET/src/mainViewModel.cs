@@ -1420,7 +1420,7 @@ public class mainViewModel : ViewModelBase
     /// Appends a blank page made by the worker. On a first drop it starts a new document named
     /// "_blank.pdf" on the desktop, suffixed if that name is taken.
     /// </summary>
-    public void MakeBrankPage(string papersize = "A4", double WidthPt = 595.00, double HeightPt = 842.00)
+    public void MakeBlankPage(string papersize = "A4", double WidthPt = 595.00, double HeightPt = 842.00)
     {
         LoadingWindow loadingWindow = new LoadingWindow();
         loadingWindow.Owner = App.Current.MainWindow;
