@@ -816,28 +816,28 @@ public class mainViewModel : ViewModelBase
 
     /// <summary>
     /// Swaps two page numbers across every placement table. Rows on SourcePageNumber move to
-    /// DistPageNumber and rows on DistPageNumber move to SourcePageNumber. A DistPageNumber of 0
+    /// DestPageNumber and rows on DestPageNumber move to SourcePageNumber. A DestPageNumber of 0
     /// deletes the source page's rows instead.
     /// </summary>
-    public void DataTableStampPlacementRefresh(int SourcePageNumber, int DistPageNumber)
+    public void DataTableStampPlacementRefresh(int SourcePageNumber, int DestPageNumber)
     {
         foreach (DataRow row in dataSet1.DataTableStampPlacement.Rows)
         {
             int _p = Convert.ToInt32(row["Page"]);
             if (_p == SourcePageNumber)
             {
-                if (DistPageNumber == 0)
+                if (DestPageNumber == 0)
                 {
                     row.Delete();
                 }
                 else
                 {
-                    row["Page"] = DistPageNumber;
+                    row["Page"] = DestPageNumber;
                 }
             }
             else
             {
-                if (_p == DistPageNumber)
+                if (_p == DestPageNumber)
                     row["Page"] = SourcePageNumber;
             }
         }
@@ -850,18 +850,18 @@ public class mainViewModel : ViewModelBase
             int _p = Convert.ToInt32(row["Page"]);
             if (_p == SourcePageNumber)
             {
-                if (DistPageNumber == 0)
+                if (DestPageNumber == 0)
                 {
                     row.Delete();
                 }
                 else
                 {
-                    row["Page"] = DistPageNumber;
+                    row["Page"] = DestPageNumber;
                 }
             }
             else
             {
-                if (_p == DistPageNumber)
+                if (_p == DestPageNumber)
                     row["Page"] = SourcePageNumber;
             }
         }
@@ -872,18 +872,18 @@ public class mainViewModel : ViewModelBase
             int _p = Convert.ToInt32(row["Page"]);
             if (_p == SourcePageNumber)
             {
-                if (DistPageNumber == 0)
+                if (DestPageNumber == 0)
                 {
                     row.Delete();
                 }
                 else
                 {
-                    row["Page"] = DistPageNumber;
+                    row["Page"] = DestPageNumber;
                 }
             }
             else
             {
-                if (_p == DistPageNumber)
+                if (_p == DestPageNumber)
                     row["Page"] = SourcePageNumber;
             }
         }
@@ -894,24 +894,24 @@ public class mainViewModel : ViewModelBase
             int _p = Convert.ToInt32(row["Page"]);
             if (_p == SourcePageNumber)
             {
-                if (DistPageNumber == 0)
+                if (DestPageNumber == 0)
                 {
                     row.Delete();
                 }
                 else
                 {
-                    row["Page"] = DistPageNumber;
+                    row["Page"] = DestPageNumber;
                 }
             }
             else
             {
-                if (_p == DistPageNumber)
+                if (_p == DestPageNumber)
                     row["Page"] = SourcePageNumber;
             }
         }
         dataSet1.DataTableAcroFieldMaster.AcceptChanges();
 
-        // AcroForm fields and annotations are swapped like the rows. When Dist is 0 they keep page 0
+        // AcroForm fields and annotations are swapped like the rows. When Dest is 0 they keep page 0
         // rather than being removed.
         if (acroForms != null && acroForms.fields != null)
         {
@@ -920,9 +920,9 @@ public class mainViewModel : ViewModelBase
                 AcroField item = acroForms.fields[i];
                 if (item.page == SourcePageNumber)
                 {
-                    item.page = DistPageNumber;
+                    item.page = DestPageNumber;
                 }
-                else if (item.page == DistPageNumber)
+                else if (item.page == DestPageNumber)
                 {
                     item.page = SourcePageNumber;
                 }
@@ -935,9 +935,9 @@ public class mainViewModel : ViewModelBase
                 AnnotationItem item = annotations.annotations[i];
                 if (item.page == SourcePageNumber)
                 {
-                    item.page = DistPageNumber;
+                    item.page = DestPageNumber;
                 }
-                else if (item.page == DistPageNumber)
+                else if (item.page == DestPageNumber)
                 {
                     item.page = SourcePageNumber;
                 }
@@ -979,7 +979,7 @@ public class mainViewModel : ViewModelBase
         }
     }
 
-    public async Task<bool> Run2in1(string sourceFilePath, int firstpage, int secoundpage, string outputpath)
+    public async Task<bool> Run2in1(string sourceFilePath, int firstpage, int secondpage, string outputpath)
     {
         LoadingWindow loadingWindow = new LoadingWindow();
         loadingWindow.Owner = App.Current.MainWindow;
@@ -990,7 +990,7 @@ public class mainViewModel : ViewModelBase
         var psi = new ProcessStartInfo
         {
             FileName = Config.workerPath,
-            ArgumentList = { "2in1", sourceFilePath, firstpage.ToString(), secoundpage.ToString(), outputpath },
+            ArgumentList = { "2in1", sourceFilePath, firstpage.ToString(), secondpage.ToString(), outputpath },
             UseShellExecute = false,
             RedirectStandardError = true,
             CreateNoWindow = true
@@ -1522,7 +1522,7 @@ public class mainViewModel : ViewModelBase
     /// new action discards the redo tail. For example, with undoIndex 3 and log rows 0 to 5, rows 4
     /// and 5 are deleted and the new row gets index 4.
     /// </summary>
-    public int Add2logRow(string Action, string? TanbleName = null, string? ID = null, string? Param1 = null, string? Param2 = null, string? Param3 = null)
+    public int Add2logRow(string Action, string? TableName = null, string? ID = null, string? Param1 = null, string? Param2 = null, string? Param3 = null)
     {
         int index = undoIndex;
 
@@ -1552,7 +1552,7 @@ public class mainViewModel : ViewModelBase
         // contiguous once the tail is deleted.
         log_Row.index = index + 1;
         log_Row.Action = Action;
-        log_Row.TableName = TanbleName;
+        log_Row.TableName = TableName;
         log_Row.ID = ID;
         log_Row.Param_JSON1 = Param1;
         log_Row.Param_JSON2 = Param2;
