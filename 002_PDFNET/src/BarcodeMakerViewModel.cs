@@ -176,16 +176,16 @@ namespace PDFNET
 
                     case BarcodeKind.JAN:
                         // JAN is encoded as EAN-13.
-                        PreviewImage = GenerateBarCodemage(BarcodeText, ShowHumanReadable, BarcodeStandard.Type.Ean13);
+                        PreviewImage = GenerateBarcodeImage(BarcodeText, ShowHumanReadable, BarcodeStandard.Type.Ean13);
                         break;
 
                     case BarcodeKind.Code39:
-                        PreviewImage = GenerateBarCodemage(BarcodeText, ShowHumanReadable, BarcodeStandard.Type.Code39);
+                        PreviewImage = GenerateBarcodeImage(BarcodeText, ShowHumanReadable, BarcodeStandard.Type.Code39);
                         break;
 
                     default:
                         // Code128, and any kind not listed above.
-                        PreviewImage = GenerateBarCodemage(BarcodeText, ShowHumanReadable);
+                        PreviewImage = GenerateBarcodeImage(BarcodeText, ShowHumanReadable);
                         break;
                 }
             }
@@ -221,7 +221,7 @@ namespace PDFNET
             image.EndInit();
             return image;
         }
-        public ImageSource GenerateBarCodemage(string text, bool showText, BarcodeStandard.Type barcodeType = BarcodeStandard.Type.Code128)
+        public ImageSource GenerateBarcodeImage(string text, bool showText, BarcodeStandard.Type barcodeType = BarcodeStandard.Type.Code128)
         {
             //バーコードを図示
             var barcode = new BarcodeStandard.Barcode() { IncludeLabel = showText };
