@@ -1056,11 +1056,11 @@ public class mainViewModel : ViewModelBase
             CreateNoWindow = true
         };
 
-        using var proc2 = Process.Start(psi);
+        using var proc = Process.Start(psi);
         // Standard error is read while the worker runs, so it cannot stall on a full pipe.
-        string err = proc2.StandardError.ReadToEnd();
-        proc2.WaitForExit();
-        if (proc2.ExitCode != 0)
+        string err = proc.StandardError.ReadToEnd();
+        proc.WaitForExit();
+        if (proc.ExitCode != 0)
         {
             MessageBox.Show("PDFNETWorker failed: " + err);
             return false;
@@ -1079,11 +1079,11 @@ public class mainViewModel : ViewModelBase
             CreateNoWindow = true
         };
 
-        using var proc2 = Process.Start(psi);
+        using var proc = Process.Start(psi);
         // Standard error is read while the worker runs, so it cannot stall on a full pipe.
-        string err = proc2.StandardError.ReadToEnd();
-        proc2.WaitForExit();
-        if (proc2.ExitCode != 0)
+        string err = proc.StandardError.ReadToEnd();
+        proc.WaitForExit();
+        if (proc.ExitCode != 0)
         {
             MessageBox.Show("PDFNETWorker failed: " + err);
             return false;
@@ -1679,12 +1679,12 @@ public class mainViewModel : ViewModelBase
         string SourceFileName = files[0];
 
         List<string> MissingFiles = new();
-        int _ps = 0;
+        int pageOffset = 0;
         // On a first drop the page list and temp PDFs are reset, so the offset starts at 0.
         // Otherwise numbering continues after the pages already merged into tempPdfPath_d.
         if (IsFirstDrop)
         {
-            _ps = 0;
+            pageOffset = 0;
             pages = new ObservableCollection<PageRawInfo>();
             deleteTempPDFFile();
         }
@@ -1692,28 +1692,28 @@ public class mainViewModel : ViewModelBase
         {
             if (File.Exists(tempPdfPath_d))
             {
-                _ps = GetPageCountPdfium(tempPdfPath_d);
+                pageOffset = GetPageCountPdfium(tempPdfPath_d);
             }
         }
         foreach (var file in files)
         {
             if (file.ToLower().EndsWith(".pdf"))
             {
-                int tmp = GetPageCountPdfium(file);
+                int pageCount = GetPageCountPdfium(file);
                 // A count of 0 also covers a password prompt the user cancelled, in which case
                 // nothing is added or merged.
-                if (tmp != 0)
+                if (pageCount != 0)
                 {
-                    for (int i = 0; i < tmp; i++)
+                    for (int i = 0; i < pageCount; i++)
                     {
                         pages.Add(new PageRawInfo
                         {
                             PageNumber = (i + 1),
-                            OriginalPageNumber = (_ps + 1)
+                            OriginalPageNumber = (pageOffset + 1)
                         });
-                        // _ps must advance once per page. For example, with 4 pages already
+                        // pageOffset must advance once per page. For example, with 4 pages already
                         // merged, a 3-page PDF gets original pages 5, 6 and 7.
-                        _ps++;
+                        pageOffset++;
                     }
                     TreeVM.IsBusy = true;
                     await Task.Run(() =>
@@ -1738,7 +1738,7 @@ public class mainViewModel : ViewModelBase
                             // Shifting them by the existing page count places them on the merged
                             // pages. For example, with 10 existing pages, annotation page 2
                             // becomes page 12.
-                            int _addpagenum = pages.Count - tmp;
+                            int _addpagenum = pages.Count - pageCount;
                             bEdited = true;
                             string new_annotfile = File.ReadAllText(annotationjson);
                             AnnotationDefinition new_annotations = JsonConvert.DeserializeObject<AnnotationDefinition>(new_annotfile);
@@ -1789,15 +1789,15 @@ public class mainViewModel : ViewModelBase
                                 FirstFileName = SourceFileName;
                             }
                         }
-                        int tmp = GetPageCountPdfium(tempPdf);
-                        for (int i = 0; i < tmp; i++)
+                        int pageCount = GetPageCountPdfium(tempPdf);
+                        for (int i = 0; i < pageCount; i++)
                         {
                             pages.Add(new PageRawInfo
                             {
                                 PageNumber = (i + 1),
-                                OriginalPageNumber = (_ps + 1)
+                                OriginalPageNumber = (pageOffset + 1)
                             });
-                            _ps++;
+                            pageOffset++;
                         }
                         await Task.Run(() =>
                         {
@@ -1822,9 +1822,9 @@ public class mainViewModel : ViewModelBase
                     pages.Add(new PageRawInfo
                     {
                         PageNumber = (i + 1),
-                        OriginalPageNumber = (_ps + 1)
+                        OriginalPageNumber = (pageOffset + 1)
                     });
-                    _ps++;
+                    pageOffset++;
 
                 }
                 RunMergeIntoTempPdf(file);
@@ -1842,9 +1842,9 @@ public class mainViewModel : ViewModelBase
                     pages.Add(new PageRawInfo
                     {
                         PageNumber = 1,
-                        OriginalPageNumber = (_ps + 1)
+                        OriginalPageNumber = (pageOffset + 1)
                     });
-                    _ps++;
+                    pageOffset++;
                     RunMergeIntoTempPdf(file);
                     if (IsFirstDrop)
                     {
