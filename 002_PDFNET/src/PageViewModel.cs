@@ -397,8 +397,7 @@ namespace PDFNET
                     {
                         // JSON を読み込み
                         var json = File.ReadAllText(jsonPath);
-                        var page = JsonConvert.DeserializeObject<PageRawInfo>(json);
-                        return page;
+                        return JsonConvert.DeserializeObject<PageRawInfo>(json);
                     }
                     else if (proc.ExitCode == 3)
                     {

@@ -2136,14 +2136,12 @@ public class mainViewModel : ViewModelBase
     public string GenerateStartArrowUrl(LineCap start, string sourceURL)
     {
         // If the URL has no "StartArrow:" segment it is returned unchanged.
-        string temp = Regex.Replace(sourceURL, @"StartArrow:[^,]+", $"StartArrow:{start}");
-        return temp;
+        return Regex.Replace(sourceURL, @"StartArrow:[^,]+", $"StartArrow:{start}");
     }
 
     public string GenerateEndArrowUrl(LineCap end, string sourceURL)
     {
         // If the URL has no "EndArrow:" segment it is returned unchanged.
-        string temp = Regex.Replace(sourceURL, @"EndArrow:[^,]+", $"EndArrow:{end}");
-        return temp;
+        return Regex.Replace(sourceURL, @"EndArrow:[^,]+", $"EndArrow:{end}");
     }
 }
