@@ -323,7 +323,7 @@ namespace PDFNET
         /// <summary>
         /// 選択中の注釈を1回の UNDO で削除する。
         /// </summary>
-        private void deleteAnnotetion()
+        private void deleteAnnotation()
         {
             List<FrameworkElement> elements = selectedElements.Count > 0 ? selectedElements.ToList() : new List<FrameworkElement> { SelectedElement };
 

@@ -193,7 +193,7 @@ namespace PDFNET
                 return;
             }
 
-            deleteAnnotetion();
+            deleteAnnotation();
         }
 
         private void button_rectcolorselect_Click(object sender, RoutedEventArgs e)
