@@ -191,7 +191,7 @@ namespace PDFNET
                         return null;
                     // If the image does not load, nothing is drawn and the code falls through to
                     // the text table lookup with the same ID.
-                    ImageSource imagesource = (ImageSource)Imaging.LoadStampImage(row.filename);
+                    ImageSource imagesource = Imaging.LoadStampImage(row.filename);
                     if (imagesource != null)
                     {
                         string url = row.URL;
@@ -394,7 +394,7 @@ namespace PDFNET
                                 double left = offsetX + rowrect.Left * imagePage.ActualWidth;
                                 double top = offsetY + rowrect.Top * imagePage.ActualHeight;
                                 // Size holds the opacity for shapes, not a size.
-                                double opacity = (double)rowrect.Size;
+                                double opacity = rowrect.Size;
                                 int forecolor = rowrect.ColorARGB;
                                 double width = rowrect.Width * imagePage.ActualWidth;
                                 double height = rowrect.Height * imagePage.ActualHeight;
@@ -414,7 +414,7 @@ namespace PDFNET
                                 byte b = (byte)((forecolor >> 0) & 0xFF);
                                 SolidColorBrush brush = new SolidColorBrush(Color.FromArgb(255, r, g, b));
                                 // Style holds the stroke thickness for shapes.
-                                short rotation1 = (short)rowrect.Style;
+                                short rotation1 = rowrect.Style;
                                 Rectangle rectangle = new Rectangle
                                 {
                                     Height = height,
@@ -447,7 +447,7 @@ namespace PDFNET
                                 double offsetY = (canvasGrid.Height - imagePage.ActualHeight) / 2.0;
                                 double left = offsetX + rowrect.Left * imagePage.ActualWidth;
                                 double top = offsetY + rowrect.Top * imagePage.ActualHeight;
-                                double opacity = (double)rowrect.Size;
+                                double opacity = rowrect.Size;
                                 int forecolor = rowrect.ColorARGB;
                                 double width = rowrect.Width * imagePage.ActualWidth;
                                 double height = rowrect.Height * imagePage.ActualHeight;
@@ -464,7 +464,7 @@ namespace PDFNET
                                 byte b = (byte)((forecolor >> 0) & 0xFF);
 
                                 SolidColorBrush brush = new SolidColorBrush(Color.FromArgb(255, r, g, b));
-                                short rotation1 = (short)rowrect.Style;
+                                short rotation1 = rowrect.Style;
                                 Ellipse ellipse = new Ellipse
                                 {
                                     Height = height,
@@ -497,10 +497,10 @@ namespace PDFNET
                                 double right = offsetX + rowrect.Width * imagePage.ActualWidth;
                                 double bottom = offsetY + rowrect.Height * imagePage.ActualHeight;
 
-                                double opacity = (double)rowrect.Size;
+                                double opacity = rowrect.Size;
                                 int forecolor = rowrect.ColorARGB;
 
-                                short rotation1 = (short)rowrect.Style;
+                                short rotation1 = rowrect.Style;
                                 int rotation = rowrect.Rotation;
 
 
@@ -522,7 +522,7 @@ namespace PDFNET
                                     X2 = right,
                                     Y2 = bottom,
                                     Stroke = brush,
-                                    StrokeThickness = (short)rotation1,
+                                    StrokeThickness = rotation1,
                                     Opacity = opacity,
                                     Tag = id
                                 };
