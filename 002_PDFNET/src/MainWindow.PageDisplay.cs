@@ -284,12 +284,12 @@ namespace PDFNET
                     string url = rowtext.URL;
                     string id = rowtext.ID;
                     string font = rowtext.Font;
-                    string? string1 = rowtext.Text;
+                    string? text = rowtext.Text;
                     // An empty text falls back to the field name, so a placeholder field still
                     // shows a label.
-                    if (string.IsNullOrEmpty(string1))
+                    if (string.IsNullOrEmpty(text))
                     {
-                        string1 = rowtext.FieldName ?? "";
+                        text = rowtext.FieldName ?? "";
                     }
                     double offsetX = (canvasGrid.Width - imagePage.ActualWidth) / 2.0;
                     double offsetY = (canvasGrid.Height - imagePage.ActualHeight) / 2.0;
@@ -312,25 +312,25 @@ namespace PDFNET
 
                     // ColorARGB packs the colour as 0xAARRGGBB. The byte casts keep the low 8 bits
                     // of each shift.
-                    Color a = Color.FromArgb(
+                    Color textColor = Color.FromArgb(
                         (byte)(forecolor1 >> 24),
                         (byte)(forecolor1 >> 16),
                         (byte)(forecolor1 >> 8),
                         (byte)(forecolor1 >> 0)
                     );
 
-                    Color frame = Color.FromArgb(
+                    Color backgroundColor = Color.FromArgb(
                         (byte)(backcolor1 >> 24),
                         (byte)(backcolor1 >> 16),
                         (byte)(backcolor1 >> 8),
                         (byte)(backcolor1 >> 0)
                     );
-                    SolidColorBrush forecolor = new SolidColorBrush(a);
-                    SolidColorBrush backcolor = new SolidColorBrush(frame);
+                    SolidColorBrush forecolor = new SolidColorBrush(textColor);
+                    SolidColorBrush backcolor = new SolidColorBrush(backgroundColor);
                     double opacity = 1.0;
                     // When both colours are fully transparent, the box is drawn in grey on pink at
                     // half opacity so that it can still be seen and selected.
-                    if ((a.A == 0) && (frame.A == 0))
+                    if ((textColor.A == 0) && (backgroundColor.A == 0))
                     {
                         forecolor = Brushes.Gray;
                         backcolor = Brushes.Pink;
@@ -338,9 +338,9 @@ namespace PDFNET
                     }
                     else
                     {
-                        if (a.A == 0)
+                        if (textColor.A == 0)
                             forecolor = Brushes.Gray;
-                        if (frame.A == 0)
+                        if (backgroundColor.A == 0)
                             backcolor = Brushes.Transparent;
                     }
                     short style = rowtext.Style;
@@ -354,7 +354,7 @@ namespace PDFNET
                         zindex = zindex1;
                     var textBlock = new TextBlock
                     {
-                        Text = string1,
+                        Text = text,
                         FontFamily = new FontFamily(font),
                         FontSize = fontsize,
                         Foreground = forecolor,
@@ -414,13 +414,13 @@ namespace PDFNET
                                 byte b = (byte)((forecolor >> 0) & 0xFF);
                                 SolidColorBrush brush = new SolidColorBrush(Color.FromArgb(255, r, g, b));
                                 // Style holds the stroke thickness for shapes.
-                                short rotation1 = rowrect.Style;
+                                short strokeThickness = rowrect.Style;
                                 Rectangle rectangle = new Rectangle
                                 {
                                     Height = height,
                                     Width = width,
                                     Stroke = brush,
-                                    StrokeThickness = rotation1,
+                                    StrokeThickness = strokeThickness,
                                     Fill = brush,        // 塗りつぶしブラシ
                                     Opacity = opacity,
                                     Focusable = true,
@@ -464,13 +464,13 @@ namespace PDFNET
                                 byte b = (byte)((forecolor >> 0) & 0xFF);
 
                                 SolidColorBrush brush = new SolidColorBrush(Color.FromArgb(255, r, g, b));
-                                short rotation1 = rowrect.Style;
+                                short strokeThickness = rowrect.Style;
                                 Ellipse ellipse = new Ellipse
                                 {
                                     Height = height,
                                     Width = width,
                                     Stroke = brush,
-                                    StrokeThickness = rotation1,
+                                    StrokeThickness = strokeThickness,
                                     Fill = brush,        // 塗りつぶしブラシ
                                     Opacity = opacity,
                                     Focusable = true,
@@ -500,7 +500,7 @@ namespace PDFNET
                                 double opacity = rowrect.Size;
                                 int forecolor = rowrect.ColorARGB;
 
-                                short rotation1 = rowrect.Style;
+                                short strokeThickness = rowrect.Style;
                                 int rotation = rowrect.Rotation;
 
 
@@ -522,7 +522,7 @@ namespace PDFNET
                                     X2 = right,
                                     Y2 = bottom,
                                     Stroke = brush,
-                                    StrokeThickness = rotation1,
+                                    StrokeThickness = strokeThickness,
                                     Opacity = opacity,
                                     Tag = id
                                 };
