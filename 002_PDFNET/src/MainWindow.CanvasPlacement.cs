@@ -794,26 +794,26 @@ namespace PDFNET
         /// </summary>
         private double pt2px()
         {
-            double _ptsize = 0;
+            double pxPerPt = 0;
             if(this.DataContext is mainViewModel vm)
             {
                 if (vm.PageVM.SelectedPage != null)
                 {
                     double ptsize = Math.Max(vm.PageVM.SelectedPage.WidthPt, vm.PageVM.SelectedPage.HeightPt);
-                    _ptsize = Math.Max(canvasGrid.Width, canvasGrid.Height) / ptsize;
+                    pxPerPt = Math.Max(canvasGrid.Width, canvasGrid.Height) / ptsize;
                 }
             }
-            return _ptsize;
+            return pxPerPt;
         }
         private void btnStamp_Click(object sender, RoutedEventArgs e)
         {
             viewModel.CurrentMode = CanvasMode.None;
             // 右クリック押下時と左クリック押下時
-            if (sender is ToggleButton close)
+            if (sender is ToggleButton toggleButton)
             {
                 // スタンプボタンのメニューを開くと同時にメニュー項目を更新
-                btnStamp_ContextMenuOpening(close, null);
-                btnStamp.ContextMenu.PlacementTarget = close;
+                btnStamp_ContextMenuOpening(toggleButton, null);
+                btnStamp.ContextMenu.PlacementTarget = toggleButton;
                 btnStamp.ContextMenu.Placement = PlacementMode.Bottom;
                 btnStamp.ContextMenu.IsOpen = true;   // 必要に応じて開く
             }
