@@ -261,12 +261,12 @@ namespace PDFNET
         {
             if (viewModel.PageVM.SelectedPage == null) return;
 
-            BarcodeMakerWindow beanNamesWindow = new BarcodeMakerWindow();
-            bool? result = beanNamesWindow.ShowDialog();
+            BarcodeMakerWindow barcodeWindow = new BarcodeMakerWindow();
+            bool? result = barcodeWindow.ShowDialog();
 
             if (result != true) return;
 
-            byte[] png = beanNamesWindow.ResultPng;
+            byte[] png = barcodeWindow.ResultPng;
 
             if (png == null) return;
 
@@ -435,20 +435,20 @@ namespace PDFNET
             if (originalValue != textBox.Text)
             {
                 // フォーカスを失った後の処理をここに追加
-                double pg = 0;
+                double zoom = 0;
 
                 //数字か
-                if (!double.TryParse(textBox.Text, out pg)) return;
+                if (!double.TryParse(textBox.Text, out zoom)) return;
                 // Values below 0.1 are ignored. A valid entry switches the scale mode to fixed
                 // before the zoom is applied.
-                if (pg < 0.1) return;  //最小倍率以下の時は無視
+                if (zoom < 0.1) return;  //最小倍率以下の時は無視
 
                 radio_fixed.IsChecked = true;
                 textbox_scale.IsEnabled = true;
 
                 viewModel.CurrentScaleMode = ScaleMode.Fixed;
 
-                viewModel.Zoom = UpdatePageScale(pg);
+                viewModel.Zoom = UpdatePageScale(zoom);
 
             }
 
