@@ -94,12 +94,12 @@ namespace PDFNET {
                     // ページのUNDO
                     if (File.Exists(undo_pagefilePath1)) {
                         var jsonData = File.ReadAllText(undo_pagefilePath1, Encoding.UTF8);
-                        var undoDataSet = JsonConvert.DeserializeObject<PageViewModel>(jsonData);
+                        var undoPageVM = JsonConvert.DeserializeObject<PageViewModel>(jsonData);
 
                         // The page list is replaced in place rather than reassigned so bindings to
                         // the same collection keep working.
                         viewModel.PageVM.PdfPages.Clear();
-                        foreach (var p in undoDataSet!.PdfPages) {
+                        foreach (var p in undoPageVM!.PdfPages) {
                             viewModel.PageVM.PdfPages.Add(p);
                         }
                         break;
@@ -215,9 +215,9 @@ namespace PDFNET {
                         // Param_JSON2 holds the deleted row's values in column order; value[i]
                         // maps to column i, so the table layout must match the one saved.
                         var value = JsonConvert.DeserializeObject<object[]>(Param2_JSON)!;
-                        DataRow? result1 = viewModel.dataSet1.Tables[rec_tableName].AsEnumerable().FirstOrDefault(r => r.Field<string>("ID") == rec_ID);
+                        DataRow? existingRow = viewModel.dataSet1.Tables[rec_tableName].AsEnumerable().FirstOrDefault(r => r.Field<string>("ID") == rec_ID);
 
-                        if (result1 == null) {
+                        if (existingRow == null) {
                             // If the row is gone it is recreated from the saved values; if it
                             // still exists its values are overwritten instead, which avoids a
                             // duplicate ID.
@@ -225,7 +225,7 @@ namespace PDFNET {
                         }
                         else {
                             for (int i = 0; i < viewModel.dataSet1.Tables[rec_tableName].Columns.Count; i++) {
-                                result1[i] = value[i];
+                                existingRow[i] = value[i];
                             }
                         }
                         RedrawStampForCurrentPage(rec_ID);
@@ -359,10 +359,10 @@ namespace PDFNET {
                     // ページのREDO
                     if (File.Exists(redo_pagefilePath1)) {
                         var jsonData = File.ReadAllText(redo_pagefilePath1, Encoding.UTF8);
-                        var undoDataSet = JsonConvert.DeserializeObject<PageViewModel>(jsonData);
+                        var redoPageVM = JsonConvert.DeserializeObject<PageViewModel>(jsonData);
 
                         viewModel.PageVM.PdfPages.Clear();
-                        foreach (var p in undoDataSet!.PdfPages) {
+                        foreach (var p in redoPageVM!.PdfPages) {
                             viewModel.PageVM.PdfPages.Add(p);
                         }
                         break;
@@ -455,10 +455,10 @@ namespace PDFNET {
                     string movepage_tableName = targetRow["TableName"].ToString()!;
                     string movepage_ID = targetRow["ID"].ToString()!;
                     // The redo row's Param_JSON1 carries the destination page for the move.
-                    string ParamFrompage = targetRedoRow["Param_JSON1"].ToString()!;
+                    string ParamTopage = targetRedoRow["Param_JSON1"].ToString()!;
                     DataRow? frompage_row = viewModel.dataSet1.Tables[movepage_tableName].AsEnumerable().FirstOrDefault(r => r.Field<string>("ID") == movepage_ID);
                     if (frompage_row != null) {
-                        frompage_row["Page"] = int.Parse(ParamFrompage);
+                        frompage_row["Page"] = int.Parse(ParamTopage);
                     }
                     RedrawStampForCurrentPage(movepage_ID);
 
@@ -481,17 +481,17 @@ namespace PDFNET {
                 case "EditStamp":
                     // Adds and edits share one path: the post-change values from the redo row
                     // overwrite an existing row or, for a removed add, recreate it.
-                    string Param1_JSON = targetRedoRow["Param_JSON2"].ToString()!;
+                    string redo_Param2_JSON = targetRedoRow["Param_JSON2"].ToString()!;
                     string redo_tableName = targetRow["TableName"].ToString()!;
                     string ID = targetRow["ID"].ToString()!;
-                    if (!string.IsNullOrEmpty(Param1_JSON)) {
-                        var value = JsonConvert.DeserializeObject<object[]>(Param1_JSON)!;
+                    if (!string.IsNullOrEmpty(redo_Param2_JSON)) {
+                        var value = JsonConvert.DeserializeObject<object[]>(redo_Param2_JSON)!;
                         // Unlike undo, IDs are compared via ToString(), so a non-string ID column
                         // still matches.
-                        DataRow? result1 = viewModel.dataSet1.Tables[redo_tableName].AsEnumerable().FirstOrDefault(p => p["ID"].ToString() == ID);
-                        if (result1 != null) {
+                        DataRow? existingRow = viewModel.dataSet1.Tables[redo_tableName].AsEnumerable().FirstOrDefault(p => p["ID"].ToString() == ID);
+                        if (existingRow != null) {
                             for (int i = 0; i < viewModel.dataSet1.Tables[redo_tableName].Columns.Count; i++) {
-                                result1[i] = value[i];
+                                existingRow[i] = value[i];
                             }
 
 
