@@ -153,8 +153,7 @@ namespace PDFNET {
                     // Param_JSON2 holds a full DataSet snapshot taken before the delete or paste;
                     // when empty, only the redraw runs.
                     if (!string.IsNullOrEmpty(Param2_JSON)) {
-                        var jsonData = Param2_JSON!;
-                        DataSet? undoDataSet = JsonConvert.DeserializeObject<DataSet>(jsonData);
+                        DataSet? undoDataSet = JsonConvert.DeserializeObject<DataSet>(Param2_JSON);
 
                         foreach (DataTable destTable in viewModel.dataSet1.Tables) {
 
@@ -414,8 +413,7 @@ namespace PDFNET {
                     // Redo snapshots come from the redo row's Param_JSON2, not the log row.
                     string Param2_JSON = targetRedoRow["Param_JSON2"].ToString()!;
                     if (!string.IsNullOrEmpty(Param2_JSON)) {
-                        var jsonData = Param2_JSON!;
-                        DataSet? undoDataSet = JsonConvert.DeserializeObject<DataSet>(jsonData);
+                        DataSet? undoDataSet = JsonConvert.DeserializeObject<DataSet>(Param2_JSON);
 
                         foreach (DataTable destTable in viewModel.dataSet1.Tables) {
 
