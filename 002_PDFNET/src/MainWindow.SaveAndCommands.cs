@@ -117,12 +117,12 @@ namespace PDFNET
             param1File = System.IO.Path.Combine(AppPaths.tempDir, "LOG_Param1_" + viewModel.undoIndex);
             param2File = System.IO.Path.Combine(AppPaths.tempDir, "LOG_Param2_" + viewModel.undoIndex);
             //save PageVM and dataSet1 to temp undo file, in case of "Force Quit"
-            string jsonFile = JsonConvert.SerializeObject(viewModel.PageVM, Newtonsoft.Json.Formatting.Indented);
-            string jsonConfig = JsonConvert.SerializeObject(viewModel.dataSet1, Newtonsoft.Json.Formatting.Indented);
+            string pageJson = JsonConvert.SerializeObject(viewModel.PageVM, Newtonsoft.Json.Formatting.Indented);
+            string dataSetJson = JsonConvert.SerializeObject(viewModel.dataSet1, Newtonsoft.Json.Formatting.Indented);
             // The full page model and dataset are written to disk before the pages change, so the
             // state can be restored even after a forced quit.
-            File.WriteAllText(param1File, jsonFile, System.Text.Encoding.UTF8);
-            File.WriteAllText(param2File, jsonConfig, System.Text.Encoding.UTF8);
+            File.WriteAllText(param1File, pageJson, System.Text.Encoding.UTF8);
+            File.WriteAllText(param2File, dataSetJson, System.Text.Encoding.UTF8);
         }
 
         /// <summary>
@@ -159,21 +159,21 @@ namespace PDFNET
             if (viewModel.PageVM.SelectedPage == null) return;
             viewModel.CurrentMode = CanvasMode.None;
 
-            wordWindow ev = new wordWindow(viewModel, ReservedFieldNames("")) { Owner = this };
-            if (ev.ShowDialog() != true || string.IsNullOrEmpty(viewModel.WordVM.TextContent)) return;
+            wordWindow window = new wordWindow(viewModel, ReservedFieldNames("")) { Owner = this };
+            if (window.ShowDialog() != true || string.IsNullOrEmpty(viewModel.WordVM.TextContent)) return;
 
-            double pt = viewModel.WordVM.FontSize * 96.0 / 72.0;
+            double fontSize = viewModel.WordVM.FontSize * 96.0 / 72.0;
             TextBlock tb = new TextBlock
             {
                 Text = viewModel.WordVM.TextContent,
                 FontFamily = viewModel.WordVM.FontFamily,
-                FontSize = pt,
+                FontSize = fontSize,
                 Foreground = viewModel.WordVM.ForegroundBrush,
                 Background = viewModel.WordVM.BackgroundBrush,
                 FontWeight = viewModel.WordVM.FontWeight,
                 FontStyle = viewModel.WordVM.FontStyle,
                 TextDecorations = viewModel.WordVM.TextBoxTextDecorations,
-                LineHeight = pt * viewModel.WordVM.LineSpacing,
+                LineHeight = fontSize * viewModel.WordVM.LineSpacing,
                 LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
                 IsHitTestVisible = false
             };
