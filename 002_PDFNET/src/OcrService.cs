@@ -373,23 +373,23 @@ namespace PDFNET
 
                 // Fractions divide by the short and long image sides chosen by isPortrait, not by
                 // the actual width and height.
-                int SourceBase = Math.Min(SourceWidth, SourceHeight);
-                int SourceBase2 = Math.Max(SourceWidth, SourceHeight);
+                int Min_SourceBase = Math.Min(SourceWidth, SourceHeight);
+                int Max_SourceBase = Math.Max(SourceWidth, SourceHeight);
 
 
                 if (isPortrait == true)
                 {
-                    cx = (lw.CenterX / SourceBase);
-                    cy = (lw.CenterY / SourceBase2);
-                    widthFraction = (lw.Width / SourceBase);
-                    heightFraction = (lw.Height / SourceBase2);
+                    cx = (lw.CenterX / Min_SourceBase);
+                    cy = (lw.CenterY / Max_SourceBase);
+                    widthFraction = (lw.Width / Min_SourceBase);
+                    heightFraction = (lw.Height / Max_SourceBase);
                 }
                 else
                 {
-                    cx = (lw.CenterX / SourceBase2);
-                    cy = (lw.CenterY / SourceBase);
-                    widthFraction = (lw.Width / SourceBase2);
-                    heightFraction = (lw.Height / SourceBase);
+                    cx = (lw.CenterX / Max_SourceBase);
+                    cy = (lw.CenterY / Min_SourceBase);
+                    widthFraction = (lw.Width / Max_SourceBase);
+                    heightFraction = (lw.Height / Min_SourceBase);
                 }
 
                 double shortSide = Math.Min(lw.Width, lw.Height);
@@ -403,17 +403,17 @@ namespace PDFNET
 
                     if (isPortrait == true)
                     {
-                        cx = (1 - (lw.CenterY / SourceBase2));
-                        cy = (lw.CenterX / SourceBase);
-                        widthFraction = (lw.Height / SourceBase2);
-                        heightFraction = (lw.Width / SourceBase);
+                        cx = (1 - (lw.CenterY / Max_SourceBase));
+                        cy = (lw.CenterX / Min_SourceBase);
+                        widthFraction = (lw.Height / Max_SourceBase);
+                        heightFraction = (lw.Width / Min_SourceBase);
                     }
                     else
                     {
-                        cx = (1 - (lw.CenterY / SourceBase));
-                        cy = (lw.CenterX / SourceBase2);
-                        widthFraction = (lw.Height / SourceBase);
-                        heightFraction = (lw.Width / SourceBase2);
+                        cx = (1 - (lw.CenterY / Min_SourceBase));
+                        cy = (lw.CenterX / Max_SourceBase);
+                        widthFraction = (lw.Height / Min_SourceBase);
+                        heightFraction = (lw.Width / Max_SourceBase);
                     }
 
                 }
