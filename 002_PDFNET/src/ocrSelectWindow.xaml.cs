@@ -36,7 +36,7 @@ namespace PDFNET
         /// </summary>
         private void makePreview(string json, PageRawInfo pageinfo)
         {
-            OcrService OrcSer = new OcrService();
+            OcrService ocrService = new OcrService();
             string preview = "";
 
             bool isPortrait = true;
@@ -52,12 +52,12 @@ namespace PDFNET
             {
                 isVerticalText = false;
             }
-            var A1 = System.Windows.Media.Brushes.Transparent;
-            var A2 = System.Windows.Media.Brushes.Transparent;
+            var foreBrush = System.Windows.Media.Brushes.Transparent;
+            var backBrush = System.Windows.Media.Brushes.Transparent;
 
             // Word and line tables are loaded with the orientation flags and the user rotation,
             // while the content table below is loaded without them.
-            dataTableWord = OrcSer.LoadOcrJson_Words(json, pageinfo, isPortrait, isVerticalText, RotateByUser, A1, A2);
+            dataTableWord = ocrService.LoadOcrJson_Words(json, pageinfo, isPortrait, isVerticalText, RotateByUser, foreBrush, backBrush);
 
             foreach (System.Data.DataRow row in dataTableWord.Rows)
             {
@@ -68,7 +68,7 @@ namespace PDFNET
             DrawCanvas(WordsCanvas, dataTableWord, pageinfo, isPortrait);
 
             string preview2 = "";
-            dataTableLine = OrcSer.LoadOcrJson_LINE(json, pageinfo, isPortrait, isVerticalText, RotateByUser, A1, A2);
+            dataTableLine = ocrService.LoadOcrJson_LINE(json, pageinfo, isPortrait, isVerticalText, RotateByUser, foreBrush, backBrush);
             foreach (System.Data.DataRow row in dataTableLine.Rows)
             {
                 preview2 = preview2 + row["Text"].ToString() + "\r\n";
@@ -87,7 +87,7 @@ namespace PDFNET
 
             string preview3 = "";
 
-            dataTableContent = OrcSer.LoadOcrJson_CONTENT(json, pageinfo, A1, A2);
+            dataTableContent = ocrService.LoadOcrJson_CONTENT(json, pageinfo, foreBrush, backBrush);
 
             foreach (System.Data.DataRow row in dataTableContent.Rows)
             {
@@ -229,7 +229,7 @@ namespace PDFNET
             canvas.Children.Add(rotationCanvas);
 
             double rectWidth = cw;
-            double rectHighet = ch;
+            double rectHeight = ch;
 
             
             double x = (canvas.Width - img.Width) / 2;
@@ -277,7 +277,7 @@ namespace PDFNET
             Rectangle rect = new Rectangle
             {
                 Width = rectWidth * rectWidthTmp,
-                Height = rectHighet * rectHeightTmp,
+                Height = rectHeight * rectHeightTmp,
                 Stroke = new SolidColorBrush(Color.FromArgb(128, 255, 0, 0)),
                 StrokeThickness = 1
             };
@@ -286,7 +286,7 @@ namespace PDFNET
             // Row coordinates are fractions of the page with Left/Top as the centre. For example,
             // leftTmp 0.5 and width 0.2 on cw 80 puts the left edge at 32.
             left = rectWidth * (leftTmp - rectWidthTmp / 2);
-            top = rectHighet * (topTmp - rectHeightTmp / 2);
+            top = rectHeight * (topTmp - rectHeightTmp / 2);
 
             Canvas.SetLeft(rect, left);
             Canvas.SetTop(rect, top);
