@@ -154,8 +154,7 @@ namespace PDFNET
         {
             // WPF's TransformedBitmap only accepts right-angle rotations. RotateByUser is only
             // changed in steps of 90 elsewhere, so that holds while that stays true.
-            var tb = new TransformedBitmap(src, new System.Windows.Media.RotateTransform(angle));
-            return tb;
+            return new TransformedBitmap(src, new System.Windows.Media.RotateTransform(angle));
         }
 
         private void DrawCanvas(System.Windows.Controls.Canvas canvas, DataSet1.DataTableTextPlacementDataTable datatable, PageRawInfo pageInfo, bool isPortrait)
@@ -306,7 +305,7 @@ namespace PDFNET
 
             // The image is rebuilt from the rotated bitmap, so its size swaps at 90 and 270
             // degrees. It is still scaled by the unrotated page's longer side.
-            BitmapSource rotated = (BitmapSource)RotateBitmap(pageBmp, RotateByUser);
+            BitmapSource rotated = RotateBitmap(pageBmp, RotateByUser);
 
             img = new Image
             {
