@@ -538,7 +538,7 @@ namespace PDFNET
         {
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
             {
-                var i = (ListView)sender;
+                var listView = (ListView)sender;
                 var viewModel = DataContext as StampListViewModel;
 
                 DataTable tbl = null;
@@ -558,9 +558,9 @@ namespace PDFNET
                 {
                     // Extension matching is case-insensitive. This list must stay the same as the
                     // one in StampListView_DragOver.
-                    string lowerCaseFile = Path.GetExtension(file).ToLower();
-                    if (lowerCaseFile == ".png" || lowerCaseFile == ".jpg" || lowerCaseFile == ".jpeg" ||
-                        lowerCaseFile == ".bmp" || lowerCaseFile == ".gif" || lowerCaseFile == ".emf" || lowerCaseFile == ".wmf")
+                    string lowerCaseExtension = Path.GetExtension(file).ToLower();
+                    if (lowerCaseExtension == ".png" || lowerCaseExtension == ".jpg" || lowerCaseExtension == ".jpeg" ||
+                        lowerCaseExtension == ".bmp" || lowerCaseExtension == ".gif" || lowerCaseExtension == ".emf" || lowerCaseExtension == ".wmf")
                     {
 
                         if (File.Exists(file))
@@ -591,11 +591,11 @@ namespace PDFNET
         }
         private void StampListView_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            var i = (ListView)sender;
+            var listView = (ListView)sender;
             if (e.Key == Key.Delete) // Deleteキー
             {
                 var vm = this.DataContext as StampListViewModel;
-                vm?.DeleteSelectedStamp(i.ItemsSource == vm.StampItems ? vm.DataTableStamp : vm.DataTableTempStamp);
+                vm?.DeleteSelectedStamp(listView.ItemsSource == vm.StampItems ? vm.DataTableStamp : vm.DataTableTempStamp);
             }
         }
 
