@@ -544,7 +544,7 @@ namespace PDFNET
                 DataTable tbl = null;
                 // Decides which table the drop goes to by comparing the sender's ItemsSource to
                 // the view model's collection.
-                if(((ListView)sender).ItemsSource ==viewModel.StampItems)
+                if(listView.ItemsSource ==viewModel.StampItems)
                 {
                     tbl = viewModel.DataTableStamp;
                 }
@@ -768,7 +768,7 @@ namespace PDFNET
             {
                 // Packs back as ARGB. An opaque colour sets the top bit, so the int goes negative,
                 // e.g. opaque white becomes -1.
-                tr = (int)((colorDialog.Color.A << 24) | (colorDialog.Color.R << 16) | (colorDialog.Color.G << 8) | colorDialog.Color.B);
+                tr = (colorDialog.Color.A << 24) | (colorDialog.Color.R << 16) | (colorDialog.Color.G << 8) | colorDialog.Color.B;
                 viewModel.TransparentColor = tr;
             }
         }
