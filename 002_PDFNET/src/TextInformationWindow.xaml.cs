@@ -269,8 +269,7 @@ namespace PDFNET
 
         private string Clean(string s)
         {
-            string result = new string(s.Where(c => !IsIgnored(c)).ToArray());
-            return result;
+            return new string(s.Where(c => !IsIgnored(c)).ToArray());
         }
 
         private string RemoveNewlines(string s)
