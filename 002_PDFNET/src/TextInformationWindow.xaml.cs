@@ -323,9 +323,9 @@ namespace PDFNET
             TagTextBox.Text = string.Join("\r\n", page.WatermarkLines);
         }
 
-        private void BuildRightDocument(string decoded, HashSet<int> diffTrimmed, string decodedHeader)
+        private void BuildRightDocument(string decoded, HashSet<int> diffIndices, string decodedHeader)
         {
-            var doc = BuildUnifiedDocument(decoded, diffTrimmed);
+            var doc = BuildUnifiedDocument(decoded, diffIndices);
             RightTextBox.Document = doc;
             RightHeaderTextBox.Text = decodedHeader;
         }
