@@ -67,20 +67,15 @@ namespace PDFNET
                 return;
             }
 
-            var buff = PlacementRow.LineSpacing;
-            _viewModel.LineSpacing = buff;
+            _viewModel.LineSpacing = PlacementRow.LineSpacing;
 
             var style = PlacementRow.Style;
             // The indexer is used so that a DBNull or non-int cell falls back to black instead of
             // throwing. The background does the same below and falls back to white.
-            var buff2 = PlacementRow["ColorARGB"] is int ? (int)PlacementRow["ColorARGB"] : System.Drawing.Color.Black.ToArgb();
-            var c1 = buff2;
-            _viewModel.ForegroundColorVM = c1;
+            _viewModel.ForegroundColorVM = PlacementRow["ColorARGB"] is int ? (int)PlacementRow["ColorARGB"] : System.Drawing.Color.Black.ToArgb();
 
             var c2 = PlacementRow.ColorARGB;
-            buff2 = PlacementRow["BackColorARGB"] is int ? (int)PlacementRow["BackColorARGB"] : System.Drawing.Color.White.ToArgb();
-            var backcolor = buff2;
-            _viewModel.BackgroundColorVM = backcolor;
+            _viewModel.BackgroundColorVM = PlacementRow["BackColorARGB"] is int ? (int)PlacementRow["BackColorARGB"] : System.Drawing.Color.White.ToArgb();
 
             _viewModel.TextContent = PlacementRow.Text;
             _viewModel.SelectedFontSize = PlacementRow.Size;
@@ -179,10 +174,8 @@ namespace PDFNET
         {
             var random = new Random();
 
-            var result = new string(Enumerable.Repeat("abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ", length)
+            return new string(Enumerable.Repeat("abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ", length)
                 .Select(s => s[random.Next(s.Length)]).ToArray());
-
-            return result;
         }
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
