@@ -43,14 +43,12 @@ using static PDFNET.MainWindow;
 
 namespace PDFNET
 {
-    #region Class MainWindow : Window, IComponentConnector, IStyleConnector
 
     /// <summary>
     /// Interaction logic for MainWindow.xaml
     /// </summary>
     public partial class MainWindow : Window, IComponentConnector, IStyleConnector
     {
-        #region Method:  void canvas_MouseDown(object sender, MouseButtonEventArgs e)
 
         private void canvas_MouseDown(object sender, MouseButtonEventArgs e)
         {
@@ -301,18 +299,14 @@ namespace PDFNET
             }
         }
 
-        #endregion
 
 
-        #region Method: void DrawLine(Point startPoint)
 
         private void DrawLine(Point startPoint)
         {
             AddPoint(startPoint);
         }
 
-        #endregion
-        #region Method: Thumb CreateThumb(double x, double y)
 
         private Thumb CreateThumb(double x, double y, string TagString)
         {
@@ -339,10 +333,8 @@ namespace PDFNET
             return thumb;
         }
 
-        #endregion
 
 
-        #region Method: void AddPoint(Point pos)
 
         private void AddPoint(Point pos)
         {
@@ -366,10 +358,8 @@ namespace PDFNET
             }
         }
 
-        #endregion
 
 
-        #region Method: void EnableThumbDrag(Thumb thumb, Line line)
 
         /// <summary>
         /// am thumb를 dragging하면 그것에 해당하는 선을 이동시키는 Method
@@ -440,9 +430,7 @@ namespace PDFNET
 
         }
 
-        #endregion
 
-        #region Method: ContextMenu CreateLineCapMenu(Thumb thumb, string key)
 
         /// <summary>
         /// 선 끝 모양(LineCap)을 선택하는 ContextMenu를 만든다.
@@ -519,9 +507,7 @@ namespace PDFNET
 
             return menu;
         }
-        #endregion
 
-        #region Method: void AddLine(Thumb start, Thumb end)
 
         /// <summary>
         /// 마우스 이벤트로 점을 클릭해서 참조 Thumb를 만들어두고, 이걸 이용해서 라인을 추가하는 메소드
@@ -651,10 +637,8 @@ namespace PDFNET
             // line.
             return line;
         }
-        #endregion
 
 
-        #region Method: void UpdateLines()
 
         private void UpdateLines()
         {
@@ -670,10 +654,8 @@ namespace PDFNET
                 lines[i].Y2 = Canvas.GetTop(t2) + t2.Height / 2;
             }
         }
-        #endregion
 
 
-        #region Method: void RemovePreviewAndPoints()
 
         private void RemovePreviewAndPoints()
         {
@@ -708,8 +690,6 @@ namespace PDFNET
             // indexing in UpdateLines consistent.
             points.Clear();
         }
-        #endregion
-        #region Method: void RemovePreviewAndPoints(List<FrameworkElement> fes)
 
         private void RemovePreviewAndPoints(List<FrameworkElement> fes)
         {
@@ -725,10 +705,8 @@ namespace PDFNET
                 DeleteArrow(l);
             }
          }
-        #endregion
 
 
-        #region Method: void DeleteArrow(Line line)
 
         /// <summary>
         /// 선과 같은 Tag를 가진 화살표 등 부속 요소를 캔버스에서 제거한다. 선 자체는 남긴다.
@@ -748,10 +726,8 @@ namespace PDFNET
             }
         }
 
-        #endregion
 
 
-        #region Method: void StartEllipse(Point startPoint)
 
         private void StartEllipse(Point startPoint)
         {
@@ -821,9 +797,7 @@ namespace PDFNET
 
             EnableDrag(tempEllipse);
         }
-        #endregion
 
     }
 
-    #endregion
 }
