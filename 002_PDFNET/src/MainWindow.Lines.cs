@@ -47,7 +47,7 @@ namespace PDFNET
     /// <summary>
     /// Interaction logic for MainWindow.xaml
     /// </summary>
-    public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+    public partial class MainWindow : Window
     {
 
         private void canvas_MouseDown(object sender, MouseButtonEventArgs e)

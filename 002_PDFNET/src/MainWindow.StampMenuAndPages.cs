@@ -18,7 +18,7 @@ using System.Printing;
 
 namespace PDFNET
 {
-    public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+    public partial class MainWindow : Window
     {
         private void EnableCenterThumbDrag(Thumb center, Line line)
         {
