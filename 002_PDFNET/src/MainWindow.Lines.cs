@@ -454,12 +454,12 @@ namespace PDFNET
 
             // startArrow인지 endArrow인지 체크한다.
             string tag = Targetthumb.Tag.ToString();
-            bool isStatThumb =  false;
+            bool isStartThumb =  false;
             // Only the "StartArrow" tag counts as the start end; any other tag edits the end
             // arrow.
             if (tag == "StartArrow")
             {
-               isStatThumb = true;
+               isStartThumb = true;
             }
 
             foreach (LineCap cap in Enum.GetValues(typeof(LineCap)).Cast<LineCap>())
@@ -485,7 +485,7 @@ namespace PDFNET
                     viewModel.undoIndex = viewModel.Add2logRow("EditLine", "DataTableRectPlacement", row.ID, null, JsonString);
 
                     var newCap = (LineCap)((MenuItem)s).Tag;
-                    if (isStatThumb)
+                    if (isStartThumb)
                     {
                         ThumbLineCap.SetCap(Targetthumb, newCap);
                     row.URL = viewModel.GenerateStartArrowUrl(newCap, URL);
@@ -591,13 +591,13 @@ namespace PDFNET
                             row["Style"] = viewModel.LineThickness;
                             row["Page"] = viewModel.PageVM.CurrentPage.Value;
 
-                            string linURL = viewModel.LineURL;
-                            if (string.IsNullOrEmpty(linURL))
+                            string lineURL = viewModel.LineURL;
+                            if (string.IsNullOrEmpty(lineURL))
                             {
                                 // With no line URL set, both caps default to None.
-                                linURL = viewModel.GenerateArrowUrl(LineCap.None, LineCap.None);
+                                lineURL = viewModel.GenerateArrowUrl(LineCap.None, LineCap.None);
                             }
-                            row["URL"] = linURL;
+                            row["URL"] = lineURL;
 
                             row["ID"] = documentID;
 

@@ -35,8 +35,8 @@ namespace PDFNET
                 if (row != null)
                 {
                     var itemsBeforeEdit = row.ItemArray;
-                    string prameter1 = Newtonsoft.Json.JsonConvert.SerializeObject(itemsBeforeEdit);
-                    viewModel.undoIndex = viewModel.Add2logRow("EditLine", "DataTableRectPlacement", row.ID, null, prameter1, null);
+                    string snapshot = Newtonsoft.Json.JsonConvert.SerializeObject(itemsBeforeEdit);
+                    viewModel.undoIndex = viewModel.Add2logRow("EditLine", "DataTableRectPlacement", row.ID, null, snapshot, null);
                 }
             };
 
