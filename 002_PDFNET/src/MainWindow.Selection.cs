@@ -193,10 +193,10 @@ namespace PDFNET
                     row2["URL"] = viewModel.WordVM.linkText;
 
                     var dpi = VisualTreeHelper.GetDpi(tb);
-                    double wMm = tb.ActualWidth;
-                    double hMm = tb.ActualHeight;
-                    row2["Width"] = wMm;
-                    row2["Height"] = hMm;
+                    double width = tb.ActualWidth;
+                    double height = tb.ActualHeight;
+                    row2["Width"] = width;
+                    row2["Height"] = height;
 
                     row2["FieldName"] = viewModel.WordVM.FieldName;
 
@@ -514,16 +514,16 @@ namespace PDFNET
             if (target == null) return;
 
             // 이동된 사각형 위치와 크기 계산
-            double mmPerPtW = (viewModel.PageVM.SelectedPage.WidthPt * 25.4) / 72.0;
-            double mmPerPtH = (viewModel.PageVM.SelectedPage.HeightPt * 25.4) / 72.0;
+            double pageWidthMm = (viewModel.PageVM.SelectedPage.WidthPt * 25.4) / 72.0;
+            double pageHeightMm = (viewModel.PageVM.SelectedPage.HeightPt * 25.4) / 72.0;
 
             // Stored Left/Top are the centre as page ratios, so half the width or height is
             // subtracted to get the top-left edge. Ratios times page millimetres give millimetres,
             // so 0.5 on a 210 mm page is 105 mm.
-            double wMm = target.Width * mmPerPtW;
-            double hMm = target.Height * mmPerPtH;
-            double leftMm = (target.Left - target.Width / 2.0) * mmPerPtW;
-            double topMm = (target.Top - target.Height / 2.0) * mmPerPtH;
+            double wMm = target.Width * pageWidthMm;
+            double hMm = target.Height * pageHeightMm;
+            double leftMm = (target.Left - target.Width / 2.0) * pageWidthMm;
+            double topMm = (target.Top - target.Height / 2.0) * pageHeightMm;
 
             // ** RectanglePropertyWindow에 보내기
             _rectEditor.UpdateValues(leftMm, topMm, wMm, hMm);
@@ -544,13 +544,13 @@ namespace PDFNET
             if (target == null) return;
 
             // 이동된 도장 위치와 크기 계산
-            double mmPerPtW = (viewModel.PageVM.SelectedPage.WidthPt * 25.4) / 72.0;
-            double mmPerPtH = (viewModel.PageVM.SelectedPage.HeightPt * 25.4) / 72.0;
+            double pageWidthMm = (viewModel.PageVM.SelectedPage.WidthPt * 25.4) / 72.0;
+            double pageHeightMm = (viewModel.PageVM.SelectedPage.HeightPt * 25.4) / 72.0;
 
-            double wMm = target.Width * mmPerPtW;
-            double hMm = target.Height * mmPerPtH;
-            double leftMm = (target.Left - target.Width / 2.0) * mmPerPtW;
-            double topMm = (target.Top - target.Height / 2.0) * mmPerPtH;
+            double wMm = target.Width * pageWidthMm;
+            double hMm = target.Height * pageHeightMm;
+            double leftMm = (target.Left - target.Width / 2.0) * pageWidthMm;
+            double topMm = (target.Top - target.Height / 2.0) * pageHeightMm;
 
             //** StampPropertyWindow에 보내기
             _stampEditor.UpdateValues(leftMm, topMm, wMm, hMm);
@@ -571,16 +571,16 @@ namespace PDFNET
             if (target == null) return;
 
             // 이동된 선 위치와 크기 계산
-            double mmPerPtW = (viewModel.PageVM.SelectedPage.WidthPt * 25.4) / 72.0;
-            double mmPerPtH = (viewModel.PageVM.SelectedPage.HeightPt * 25.4) / 72.0;
+            double pageWidthMm = (viewModel.PageVM.SelectedPage.WidthPt * 25.4) / 72.0;
+            double pageHeightMm = (viewModel.PageVM.SelectedPage.HeightPt * 25.4) / 72.0;
 
 
-            double wMm = target.Width * mmPerPtW;
-            double hMm = target.Height * mmPerPtH;
+            double wMm = target.Width * pageWidthMm;
+            double hMm = target.Height * pageHeightMm;
             // Lines store Left/Top as the start point and not a centre, so no half-size offset is
             // applied here.
-            double leftMm = target.Left * mmPerPtW;
-            double topMm = target.Top * mmPerPtH;
+            double leftMm = target.Left * pageWidthMm;
+            double topMm = target.Top * pageHeightMm;
 
             //** LinePropertyWindow에 보내기
             _lineEditor.UpdateValues(leftMm, topMm, wMm, hMm);

@@ -220,14 +220,14 @@ namespace PDFNET
                 // This is the reverse of the conversion above. Millimetres are divided by the page
                 // size, and half the size is added back so the row again holds the centre as a
                 // page fraction.
-                double newWidthPt = width / pageWidthMm;
-                double newHeightPt = height / pageHeightMm;
-                double newLeftPt = (left + width / 2) / pageWidthMm;
-                double newTopPt = (top + height / 2) / pageHeightMm;
-                row.Left = (float)newLeftPt;
-                row.Top = (float)newTopPt;
-                row.Width = newWidthPt;
-                row.Height = newHeightPt;
+                double newWidthRatio = width / pageWidthMm;
+                double newHeightRatio = height / pageHeightMm;
+                double newLeftRatio = (left + width / 2) / pageWidthMm;
+                double newTopRatio = (top + height / 2) / pageHeightMm;
+                row.Left = (float)newLeftRatio;
+                row.Top = (float)newTopRatio;
+                row.Width = newWidthRatio;
+                row.Height = newHeightRatio;
 
                 // Each edit redraws the shape from its row and reselects it, so the overlay
                 // follows the window live.
@@ -425,15 +425,15 @@ namespace PDFNET
                         );
             editor.ValueChanged += (left, top, width, height) =>
             {
-                double newWidthPt = width / pageWidthMm;
-                double newHeightPt = height / pageHeightMm;
+                double newWidthRatio = width / pageWidthMm;
+                double newHeightRatio = height / pageHeightMm;
                 // This mirrors the conversion above, so no centre offset is added back.
-                double newLeftPt = left / pageWidthMm;
-                double newTopPt = top / pageHeightMm;
-                row.Left = (float)newLeftPt;
-                row.Top = (float)newTopPt;
-                row.Width = newWidthPt;
-                row.Height = newHeightPt;
+                double newLeftRatio = left / pageWidthMm;
+                double newTopRatio = top / pageHeightMm;
+                row.Left = (float)newLeftRatio;
+                row.Top = (float)newTopRatio;
+                row.Width = newWidthRatio;
+                row.Height = newHeightRatio;
                 SelectSingle(RedrawStampForCurrentPage(row.ID));
             };
             editor.ColorSelected += rgb =>
@@ -756,14 +756,14 @@ namespace PDFNET
             Action<string> urlChangedHandler = null;
             handler = (left, top, width, height) =>
             {
-                double newWidthPt = width / pageWidthMm;
-                double newHeightPt = height / pageHeightMm;
-                double newLeftPt = (left + width / 2) / pageWidthMm;
-                double newTopPt = (top + height / 2) / pageHeightMm;
-                row.Left = (float)newLeftPt;
-                row.Top = (float)newTopPt;
-                row.Width = newWidthPt;
-                row.Height = newHeightPt;
+                double newWidthRatio = width / pageWidthMm;
+                double newHeightRatio = height / pageHeightMm;
+                double newLeftRatio = (left + width / 2) / pageWidthMm;
+                double newTopRatio = (top + height / 2) / pageHeightMm;
+                row.Left = (float)newLeftRatio;
+                row.Top = (float)newTopRatio;
+                row.Width = newWidthRatio;
+                row.Height = newHeightRatio;
 
                 SelectSingle(RedrawStampForCurrentPage(row.ID));
 
