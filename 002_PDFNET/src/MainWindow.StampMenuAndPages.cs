@@ -75,9 +75,9 @@ namespace PDFNET
                 viewModel.UpdatePlacementTable(line.Tag.ToString(), newXRatio, newYRatio, X2Ratio, Y2Ratio);
 
                 // The overlay is rebuilt from the updated table, so the Line object dragged here
-                // is replaced; Focus goes to the returned overlay.
-                var canvasOverlay = RedrawStampForCurrentPage(line.Tag.ToString());
-                canvasOverlay.Focus();
+                // is replaced; Focus goes to the returned element.
+                var redrawn = RedrawStampForCurrentPage(line.Tag.ToString());
+                redrawn.Focus();
                 UpdateLinePropertyWindow(line);
             };
         }
