@@ -122,7 +122,7 @@ namespace PDFNET
                                 // is drawn on top.
                                 zindex = zindex + 1;
                                 String documentID = Guid.NewGuid().ToString();
-                                FrameworkElement? uiElements = setStampToCanvasOL(floatingStamp.Source, floatingStamp.Width, floatingStamp.Height
+                                FrameworkElement? uiElement = setStampToCanvasOL(floatingStamp.Source, floatingStamp.Width, floatingStamp.Height
                                     , e.GetPosition(canvasOverlay).X - floatingStamp.Width / 2
                                     , e.GetPosition(canvasOverlay).Y - floatingStamp.Height / 2
                                     , documentID
@@ -133,7 +133,7 @@ namespace PDFNET
                                     , null
                                     );
 
-                                SelectSingle(uiElements);
+                                SelectSingle(uiElement);
                                 // The undo entry is logged before the row is added, under the same
                                 // ID the row gets.
                                 viewModel.undoIndex = viewModel.Add2logRow("AddStamp", "DataTableStampPlacement", documentID);
@@ -194,7 +194,7 @@ namespace PDFNET
                                 zindex = zindex + 1;
 
 
-                                FrameworkElement? uiElements = setTextblockToCanvasOL(oTB,
+                                FrameworkElement? uiElement = setTextblockToCanvasOL(oTB,
                                           element.ActualWidth, element.ActualHeight, newX + imageX, newY + imageY
                                         , documentID, rotate, zindex
                                         , true, true
@@ -202,7 +202,7 @@ namespace PDFNET
 
                                 // Selection resets the element, so coordinate conversion has to
                                 // come after this call.
-                                AddToSelection(uiElements); // 초기화처리가 되므로 좌표전환 등은 이후에 처리
+                                AddToSelection(uiElement); // 초기화처리가 되므로 좌표전환 등은 이후에 처리
 
                                 string baseName = viewModel.WordVM.FieldName;
                                 string fieldName = baseName;
