@@ -417,7 +417,7 @@ namespace PDFNET
                 UpdateLinePropertyWindow(line);
             };
 
-            ((UIElement)thumb).MouseRightButtonUp += (s, e) =>
+            thumb.MouseRightButtonUp += (s, e) =>
             {
                 ContextMenu menu = CreateLineCapMenu((Thumb)s, line.Tag.ToString());
                 menu.IsOpen = true;
@@ -669,7 +669,7 @@ namespace PDFNET
             foreach (var line in lines.ToList())
             {
                 // line별로 화살표, 라벨 제거.
-                foreach (FrameworkElement element in canvasOverlay.Children.OfType<FrameworkElement>().Where((element) => element is not Line && (string)element.Tag == (string)((FrameworkElement)line).Tag).ToList())
+                foreach (FrameworkElement element in canvasOverlay.Children.OfType<FrameworkElement>().Where((element) => element is not Line && (string)element.Tag == (string)line.Tag).ToList())
                 {
                     canvasOverlay.Children.Remove(element);
                 }
@@ -716,7 +716,7 @@ namespace PDFNET
         {
             if (line is not null) {
 
-                var toRemove = canvasOverlay.Children.OfType<FrameworkElement>().ToList().Where((element) => (string)((FrameworkElement)element).Tag == (string)((FrameworkElement)line).Tag);
+                var toRemove = canvasOverlay.Children.OfType<FrameworkElement>().ToList().Where((element) => (string)element.Tag == (string)line.Tag);
 
                 foreach (FrameworkElement fe in toRemove.ToList()) {
                     // Only the attached parts are removed; the line itself stays.
