@@ -895,8 +895,6 @@ namespace PDFNET
         // スタンプの背景矩形やテキスト共通処理
         private void HandleElementSelect(FrameworkElement fe)
         {
-            UIElement inputElement = fe;
-
             // --- Ctrl：複数選択 ---
             if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
             {
@@ -908,22 +906,20 @@ namespace PDFNET
                 }
                 SelectedElement = fe;
 
-                FrameworkElement? adorningContext = fe;
-                if (adorningContext is not null)
+                if (fe is not null)
                 {
-                    AddToSelection(adorningContext);
+                    AddToSelection(fe);
                 }
 
                 return;
             }
 
             // --- 通常クリック：単一選択 ---
-            FocusManager.SetFocusedElement(FocusManager.GetFocusScope(inputElement), inputElement);
+            FocusManager.SetFocusedElement(FocusManager.GetFocusScope(fe), fe);
 
-            FrameworkElement? selectingContext = fe;
-            if (selectingContext is not null)
+            if (fe is not null)
             {
-                SelectSingle(selectingContext);
+                SelectSingle(fe);
             }
 
             fe.Focus();
