@@ -783,17 +783,17 @@ namespace PDFNET
             canvasOverlay.Children.Add(tempEllipse);
 
             // 회전변환과 이동변환.
-            TransformGroup transformGroup2 = new TransformGroup();
-            RotateTransform imageRotateTransform2 = new RotateTransform(0);
+            TransformGroup transformGroup = new TransformGroup();
+            RotateTransform rotateTransform = new RotateTransform(0);
             // The rotation center is set from the starting 1x1 size, so it does not follow later
             // resizes.
-            imageRotateTransform2.CenterX = tempEllipse.Width / 2;
-            imageRotateTransform2.CenterY = tempEllipse.Height / 2;
+            rotateTransform.CenterX = tempEllipse.Width / 2;
+            rotateTransform.CenterY = tempEllipse.Height / 2;
 
-            transformGroup2.Children.Add(imageRotateTransform2);
-            TranslateTransform imageTranslateTransform2 = new TranslateTransform();
-            transformGroup2.Children.Add(imageTranslateTransform2);
-            tempEllipse.RenderTransform = transformGroup2;
+            transformGroup.Children.Add(rotateTransform);
+            TranslateTransform translateTransform = new TranslateTransform();
+            transformGroup.Children.Add(translateTransform);
+            tempEllipse.RenderTransform = transformGroup;
 
             EnableDrag(tempEllipse);
         }

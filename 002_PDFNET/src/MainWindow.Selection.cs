@@ -420,8 +420,8 @@ namespace PDFNET
                         double halfHeight = child.ActualHeight / 2.0;
 
                         //ViewModel에 저장된 Left/Top은 중심 좌표 기준이므로 보정
-                        double topLeftX = topLeft.X + halfWidth;
-                        double topLeftY = topLeft.Y + halfHeight;
+                        double centerX = topLeft.X + halfWidth;
+                        double centerY = topLeft.Y + halfHeight;
 
                         // 2. 캔버스 그리드 중앙
                         double canvasCenterX = (canvasGrid.Width - imagePage.ActualWidth) / 2.0;
