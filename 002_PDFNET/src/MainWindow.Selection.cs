@@ -124,7 +124,7 @@ namespace PDFNET
             if (result)
             {
                 // 수정된 값 적용
-                double pt = viewModel.WordVM.FontSize * 96.0 / 72.0;
+                double fontSize = viewModel.WordVM.FontSize * 96.0 / 72.0;
                 SolidColorBrush fColor = viewModel.WordVM.ForegroundBrush;
                 SolidColorBrush bColor = viewModel.WordVM.BackgroundBrush;
                 double fOpacity = 1;
@@ -142,7 +142,7 @@ namespace PDFNET
 
                 tb.Text = displayText;
                 tb.FontFamily = viewModel.WordVM.FontFamily;
-                tb.FontSize = pt;
+                tb.FontSize = fontSize;
                 tb.Foreground = fColor;
                 tb.FontWeight = viewModel.WordVM.FontWeight;
                 tb.FontStyle = viewModel.WordVM.FontStyle;
@@ -150,7 +150,7 @@ namespace PDFNET
                 tb.Background = bColor;
                 // With BlockLineHeight every line is exactly size times spacing high, whatever the
                 // font's own metrics say, so a spacing of 1.5 at 16 units gives 24-unit lines.
-                tb.LineHeight = pt * viewModel.WordVM.LineSpacing;
+                tb.LineHeight = fontSize * viewModel.WordVM.LineSpacing;
                 tb.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
                 tb.Opacity = fOpacity;
 
